@@ -1,0 +1,774 @@
+/*
+ * Lets the player open a control window near a TV, boombox or cruiser radio, blocks player input
+ * while the window is open, resets synced audio devices, and builds the window's textures and
+ * styles. HandleOpenKey toggles the window, and it opens only if TryFindNearbyControlDevice finds
+ * a device within range. OpenWindow saves the cursor state and calls CaptureAndBlockLookInput,
+ * which records the player's earlier input flags once, forces them on, and calls
+ * DeactivateGameInput. KeepUiInputCaptured re-applies the block on each call, and CloseWindow
+ * hands the saved values back through RestoreLookInput, which clears all capture state.
+ * EnsureGuiStyles builds the textures and styles the first time it runs.
+ */
+using System;
+using System.Linq;
+using System.Reflection;
+using GameNetcodeStuff;
+using UnityEngine;
+
+namespace LethalTubeTV;
+
+public sealed partial class Plugin : MonoBehaviour
+{
+    /// <summary>
+    /// Resets every boombox and cruiser entry: stops and mutes the custom source, drops its clip
+    /// and clears Prepared and LoadedPath so later playback has to load media again. The game's own
+    /// audio is resumed only when resumeVanilla is true and the device was already playing.
+    /// </summary>
+    private void RestoreAllSyncedDevices(bool resumeVanilla = true)
+    {
+        // Only the values of both maps are read, so boombox and cruiser entries go through the
+        // same reset.
+        foreach (SyncedAudioDevice item in _boomboxSync.Values.Concat(_cruiserSync.Values))
+        {
+            // Each device has its own try block, so an exception on one entry is swallowed and the
+            // rest are still reset.
+            try
+            {
+                if (item.CustomAudio != null)
+                {
+                    item.CustomAudio.Stop();
+                    item.CustomAudio.clip = null;
+                    item.CustomAudio.mute = true;
+                }
+                item.Prepared = false;
+                item.LoadedPath = string.Empty;
+                // flag holds whether the game's own audio was on. An owner that is neither a
+                // boombox nor a vehicle keeps false, so its vanilla audio is never resumed.
+                bool flag = false;
+                if (item.Owner is BoomboxItem boomboxItem)
+                {
+                    flag = boomboxItem.isPlayingMusic;
+                }
+                else if (item.Owner is VehicleController vehicle)
+                {
+                    flag = IsCruiserRadioOn(vehicle);
+                }
+                // With resumeVanilla true and a boombox whose isPlayingMusic is false, this passes
+                // false: the vanilla audio is restored but not resumed.
+                RestoreDeviceVanillaAudio(item, resumeVanilla && flag);
+            }
+            catch
+            {
+            }
+        }
+    }
+
+    /// <summary>
+    /// The key toggles the window. Closing needs no nearby device, but opening requires one within
+    /// range.
+    /// </summary>
+    private void HandleOpenKey()
+    {
+        if (_showWindow)
+        {
+            CloseWindow();
+            return;
+        }
+        if (!TryFindNearbyControlDevice(out string deviceLabel))
+        {
+            // The window stays closed and the status text names the configured open key.
+            _status = $"TV, 붐박스 또는 크루저 가까이 가서 {_openKey.Value}를 눌러줘.";
+            return;
+        }
+        OpenWindow();
+        Logger.LogInfo("Opened YouTube controls near: " + deviceLabel);
+    }
+
+    /// <summary>
+    /// Picks the closest of the TV, any boombox and any vehicle within the interaction radius and
+    /// returns a label for its kind. The strict &lt; test means that on equal distances the first
+    /// one checked wins, in the order TV, boomboxes, vehicles.
+    /// </summary>
+    private bool TryFindNearbyControlDevice(out string deviceLabel)
+    {
+        deviceLabel = string.Empty;
+        try
+        {
+            PlayerControllerB localPlayerController = GameNetworkManager.Instance?.localPlayerController;
+            if (localPlayerController == null)
+            {
+                return false;
+            }
+            Vector3 position = localPlayerController.transform.position;
+            // The radius has a floor of 0.5, so a configured 0 still allows opening within half a
+            // unit.
+            float num = Mathf.Max(0.5f, _interactionDistance.Value);
+            float num2 = float.MaxValue;
+            string text = null;
+            // The TV is cached in _tv and searched for again only when the field is null or the
+            // object has been destroyed, because Unity's == treats destroyed objects as null.
+            if (_tv == null)
+            {
+                _tv = FindTvIncludingInactive();
+            }
+            if (_tv != null)
+            {
+                float num3 = Vector3.Distance(position, _tv.transform.position);
+                if (num3 <= num && num3 < num2)
+                {
+                    num2 = num3;
+                    text = "TV";
+                }
+            }
+            // FindObjectsOfType scans the scene on every open attempt, and it returns only active
+            // objects.
+            BoomboxItem[] array = UnityEngine.Object.FindObjectsOfType<BoomboxItem>();
+            foreach (BoomboxItem boomboxItem in array)
+            {
+                if (!(boomboxItem == null))
+                {
+                    float num4 = Vector3.Distance(position, boomboxItem.transform.position);
+                    if (num4 <= num && num4 < num2)
+                    {
+                        num2 = num4;
+                        text = "붐박스";
+                    }
+                }
+            }
+            VehicleController[] array2 = UnityEngine.Object.FindObjectsOfType<VehicleController>();
+            foreach (VehicleController vehicleController in array2)
+            {
+                if (!(vehicleController == null))
+                {
+                    // Vehicle distance is measured from the radio's audio source when there is
+                    // one, otherwise from the vehicle's root transform.
+                    Transform transform = ((vehicleController.radioAudio != null) ? vehicleController.radioAudio.transform : vehicleController.transform);
+                    float num5 = Vector3.Distance(position, transform.position);
+                    if (num5 <= num && num5 < num2)
+                    {
+                        num2 = num5;
+                        text = "크루저 라디오";
+                    }
+                }
+            }
+            // text stays null when no candidate was within range.
+            if (text == null)
+            {
+                return false;
+            }
+            deviceLabel = text;
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Logger.LogDebug("Nearby control device check warning: " + ex.Message);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The cursor state is saved before it is changed, so CloseWindow can put back exactly what was
+    /// there. The window is centred again on every open.
+    /// </summary>
+    private void OpenWindow()
+    {
+        _showWindow = true;
+        _windowRect = GetCenteredWindowRect();
+        _previousCursorLock = Cursor.lockState;
+        _previousCursorVisible = Cursor.visible;
+        _clearGuiFocusOnNextDraw = true;
+        _focusUrlOnNextRepaint = true;
+        CaptureAndBlockLookInput();
+        Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = true;
+        // The status is chosen by priority: a busy preparation first, then owned playback or ready
+        // media, otherwise the prompt to paste a link. Both busy messages show the current queue
+        // length.
+        if (_busy)
+        {
+            _status = string.Format("현재 영상을 준비 중입니다. 새 링크는 대기열에 추가할 수 있습니다. (대기 {0}개)", _queue.Count);
+        }
+        else if (_ownsPlayback || _mediaReady)
+        {
+            _status = string.Format("현재 영상 재생 중. 새 링크는 다음 영상으로 대기열에 추가돼. (대기 {0}개)", _queue.Count);
+        }
+        else
+        {
+            _status = "YouTube 링크를 붙여넣고 재생 시작을 눌러줘.";
+        }
+    }
+
+    private void CloseWindow()
+    {
+        _showWindow = false;
+        _clearGuiFocusOnNextDraw = true;
+        _focusUrlOnNextRepaint = false;
+        try
+        {
+            // Clearing keyboardControl takes focus away from the text field, and a failure here is
+            // ignored so input is still restored.
+            GUIUtility.keyboardControl = 0;
+        }
+        catch
+        {
+        }
+        // Input flags are restored before the cursor, both to the values saved in OpenWindow.
+        RestoreLookInput();
+        Cursor.lockState = _previousCursorLock;
+        Cursor.visible = _previousCursorVisible;
+    }
+
+    /// <summary>
+    /// The window is 720×476, shrunk to fit within the screen minus 20 px and centred, never closer
+    /// than 10 px to the top-left. On 1920×1080 it sits at (600, 302). On 600×400 it is 580×380 at
+    /// (10, 10).
+    /// </summary>
+    private Rect GetCenteredWindowRect()
+    {
+        float num = Mathf.Min(720f, Screen.width - 20);
+        float num2 = Mathf.Min(476f, Screen.height - 20);
+        return new Rect(Mathf.Max(10f, ((float)Screen.width - num) * 0.5f), Mathf.Max(10f, ((float)Screen.height - num2) * 0.5f), num, num2);
+    }
+
+    /// <summary>
+    /// Records the previous chat-typing, look and move flags only when they are not already
+    /// captured, so calling again before a restore cannot overwrite the originals with the forced
+    /// values. The look and move fields are reached through reflection and written only when they
+    /// exist and are bool.
+    /// </summary>
+    private void CaptureAndBlockLookInput()
+    {
+        try
+        {
+            PlayerControllerB localPlayerController = GameNetworkManager.Instance?.localPlayerController;
+            if (localPlayerController == null)
+            {
+                return;
+            }
+            // The player is remembered so the restore writes back to the same controller even if
+            // the local player reference changes.
+            _uiPlayer = localPlayerController;
+            if (!_capturedTypingChat)
+            {
+                _previousIsTypingChat = localPlayerController.isTypingChat;
+                _capturedTypingChat = true;
+            }
+            localPlayerController.isTypingChat = true;
+            if (_disableLookInputField == null)
+            {
+                _disableLookInputField = typeof(PlayerControllerB).GetField("disableLookInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            }
+            if (_disableLookInputField != null && _disableLookInputField.FieldType == typeof(bool))
+            {
+                if (!_capturedLookInput)
+                {
+                    _previousDisableLookInput = (bool)_disableLookInputField.GetValue(localPlayerController);
+                    _capturedLookInput = true;
+                }
+                _disableLookInputField.SetValue(localPlayerController, true);
+            }
+            if (_disableMoveInputField == null)
+            {
+                _disableMoveInputField = typeof(PlayerControllerB).GetField("disableMoveInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            }
+            if (_disableMoveInputField != null && _disableMoveInputField.FieldType == typeof(bool))
+            {
+                if (!_capturedMoveInput)
+                {
+                    _previousDisableMoveInput = (bool)_disableMoveInputField.GetValue(localPlayerController);
+                    _capturedMoveInput = true;
+                }
+                _disableMoveInputField.SetValue(localPlayerController, true);
+            }
+            DeactivateGameInput();
+        }
+        catch (Exception ex)
+        {
+            Logger.LogDebug("UI input capture warning: " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Re-forces the unlocked visible cursor and the input flags without recording previous values.
+    /// That means a player adopted here, with no earlier CaptureAndBlockLookInput, has nothing
+    /// captured, and RestoreLookInput will not reset those flags.
+    /// </summary>
+    private void KeepUiInputCaptured()
+    {
+        Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = true;
+        try
+        {
+            if (_uiPlayer == null)
+            {
+                _uiPlayer = GameNetworkManager.Instance?.localPlayerController;
+            }
+            if (_uiPlayer != null)
+            {
+                _uiPlayer.isTypingChat = true;
+                if (_disableLookInputField == null)
+                {
+                    _disableLookInputField = typeof(PlayerControllerB).GetField("disableLookInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                }
+                if (_disableMoveInputField == null)
+                {
+                    _disableMoveInputField = typeof(PlayerControllerB).GetField("disableMoveInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                }
+                if (_disableLookInputField != null && _disableLookInputField.FieldType == typeof(bool))
+                {
+                    _disableLookInputField.SetValue(_uiPlayer, true);
+                }
+                if (_disableMoveInputField != null && _disableMoveInputField.FieldType == typeof(bool))
+                {
+                    _disableMoveInputField.SetValue(_uiPlayer, true);
+                }
+            }
+            // Retries deactivation while an earlier attempt has not succeeded, for example when
+            // the settings instance or playerInput was still missing.
+            if (!_gameInputDeactivated)
+            {
+                DeactivateGameInput();
+            }
+        }
+        catch (Exception ex)
+        {
+            Logger.LogDebug("UI input hold warning: " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Finds the IngamePlayerSettings type by name in any loaded assembly. It reads Instance
+    /// (property, then field), then playerInput, and deactivates through DeactivateInput, or
+    /// through actions.Disable as a fallback. Any early return leaves _gameInputDeactivated false,
+    /// so KeepUiInputCaptured keeps retrying.
+    /// </summary>
+    private void DeactivateGameInput()
+    {
+        if (_gameInputDeactivated)
+        {
+            return;
+        }
+        try
+        {
+            Type type = AppDomain.CurrentDomain.GetAssemblies().Select((Assembly a) => a.GetType("IngamePlayerSettings", throwOnError: false))
+                .FirstOrDefault((Type t) => t != null);
+            if (type == null)
+            {
+                Logger.LogWarning("IngamePlayerSettings not found; movement fallback fields will be used.");
+                return;
+            }
+            object obj = type.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) ?? type.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
+            object obj2 = obj;
+            if (obj2 == null)
+            {
+                return;
+            }
+            object obj3 = type.GetProperty("playerInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj2) ?? type.GetField("playerInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj2);
+            object obj4 = obj3;
+            if (obj4 == null)
+            {
+                return;
+            }
+            Type type2 = obj4.GetType();
+            PropertyInfo property = type2.GetProperty("inputIsActive", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            // Input counts as active unless an inputIsActive bool property reads false. If it
+            // reads false, nothing is deactivated here and RestoreLookInput will not activate
+            // anything either.
+            _gameInputWasActive = property == null || property.PropertyType != typeof(bool) || (bool)property.GetValue(obj4);
+            _deactivateGameInputMethod = type2.GetMethod("DeactivateInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            _activateGameInputMethod = type2.GetMethod("ActivateInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            _gameInputTarget = obj4;
+            // If either method is missing, the pair and the target switch to the actions object's
+            // Disable and Enable. If actions is null, the method returns without deactivating.
+            if (_deactivateGameInputMethod == null || _activateGameInputMethod == null)
+            {
+                object obj5 = type2.GetProperty("actions", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj4);
+                if (obj5 == null)
+                {
+                    return;
+                }
+                Type type3 = obj5.GetType();
+                _deactivateGameInputMethod = type3.GetMethod("Disable", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                _activateGameInputMethod = type3.GetMethod("Enable", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                _gameInputTarget = obj5;
+            }
+            // The flag is set only after a real Invoke, so the restore re-enables only input that
+            // this code turned off.
+            if (_deactivateGameInputMethod != null && _gameInputWasActive)
+            {
+                _deactivateGameInputMethod.Invoke(_gameInputTarget, null);
+                _gameInputDeactivated = true;
+                Logger.LogDebug("Gameplay input disabled while LethalTubeTV UI is open.");
+            }
+        }
+        catch (Exception ex)
+        {
+            Logger.LogDebug("Gameplay input disable warning: " + ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Writes the captured values back and re-activates game input only if it was deactivated here
+    /// and had been active before. The finally block clears all capture state and cached targets
+    /// even after an exception, so the next open captures fresh values. _gameInputWasActive goes
+    /// back to its default of true.
+    /// </summary>
+    private void RestoreLookInput()
+    {
+        try
+        {
+            if (_capturedLookInput && _uiPlayer != null && _disableLookInputField != null)
+            {
+                _disableLookInputField.SetValue(_uiPlayer, _previousDisableLookInput);
+            }
+            if (_capturedMoveInput && _uiPlayer != null && _disableMoveInputField != null)
+            {
+                _disableMoveInputField.SetValue(_uiPlayer, _previousDisableMoveInput);
+            }
+            if (_capturedTypingChat && _uiPlayer != null)
+            {
+                _uiPlayer.isTypingChat = _previousIsTypingChat;
+            }
+            if (_gameInputDeactivated && _gameInputWasActive && _activateGameInputMethod != null && _gameInputTarget != null)
+            {
+                _activateGameInputMethod.Invoke(_gameInputTarget, null);
+                Logger.LogDebug("Gameplay input restored after closing LethalTubeTV UI.");
+            }
+        }
+        catch (Exception ex)
+        {
+            Logger.LogDebug("UI input restore warning: " + ex.Message);
+        }
+        finally
+        {
+            _capturedLookInput = false;
+            _capturedMoveInput = false;
+            _capturedTypingChat = false;
+            _uiPlayer = null;
+            _gameInputTarget = null;
+            _deactivateGameInputMethod = null;
+            _activateGameInputMethod = null;
+            _gameInputDeactivated = false;
+            _gameInputWasActive = true;
+        }
+    }
+
+    /// <summary>
+    /// Builds a 1×1 solid-colour texture. HideAndDontSave keeps it out of the hierarchy and alive
+    /// across scene loads, so it lasts until something destroys it.
+    /// </summary>
+    private Texture2D MakeTexture(Color color)
+    {
+        Texture2D texture2D = new Texture2D(1, 1, TextureFormat.RGBA32, mipChain: false);
+        texture2D.SetPixel(0, 0, color);
+        texture2D.Apply();
+        texture2D.hideFlags = HideFlags.HideAndDontSave;
+        return texture2D;
+    }
+
+    /// <summary>
+    /// Draws a 64×64 rounded rectangle with anti-aliased edges for nine-slice backgrounds. Each
+    /// pixel is sampled at its centre.
+    /// </summary>
+    private Texture2D MakeRoundedTexture(Color fill, int radius, Color borderColor, int outline = 1)
+    {
+        const int size = 64;
+        Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false)
+        {
+            wrapMode = TextureWrapMode.Clamp,
+            filterMode = FilterMode.Bilinear
+        };
+        Color[] array = new Color[size * size];
+        float num = Mathf.Max(1f, radius);
+        float num2 = Mathf.Max(0f, outline);
+        for (int y = 0; y < size; y++)
+        {
+            for (int i = 0; i < size; i++)
+            {
+                float num3 = i + 0.5f;
+                float num4 = y + 0.5f;
+                // num5 and num6 are the offset of the pixel outside the rectangle inset by the
+                // radius. Inside the straight middle band that offset is 0.
+                float num5 = num3 - Mathf.Clamp(num3, num, size - num);
+                float num6 = num4 - Mathf.Clamp(num4, num, size - num);
+                // Alpha coverage: 1 within the radius and 0 beyond radius+0.5, with a one-pixel
+                // fade for smoothing. Corner pixel (0,0) with radius 12 has offset (-11.5, -11.5),
+                // distance about 16.3, so coverage is 0 and it is transparent.
+                float num7 = Mathf.Clamp01(num + 0.5f - Mathf.Sqrt(num5 * num5 + num6 * num6));
+                // The inner fill shape is inset by the outline width, with radius minus outline as
+                // its radius and a floor of 0.5.
+                float num8 = Mathf.Max(0.5f, num - num2);
+                float num9 = num3 - Mathf.Clamp(num3, num2 + num8, 64f - num2 - num8);
+                float num10 = num4 - Mathf.Clamp(num4, num2 + num8, 64f - num2 - num8);
+                // num11 blends from border to fill. With outline 0 it is 1, so the result is pure
+                // fill. For radius 12 and outline 1, edge pixel (32,0) has inner distance 11.5
+                // against radius 11, so num11 is 0 and the pixel is border colour.
+                float num11 = ((num2 > 0f) ? Mathf.Clamp01(num8 + 0.5f - Mathf.Sqrt(num9 * num9 + num10 * num10)) : 1f);
+                Color color = Color.Lerp(borderColor, fill, num11);
+                color.a *= num7;
+                array[y * size + i] = color;
+            }
+        }
+        texture2D.SetPixels(array);
+        // makeNoLongerReadable frees the CPU copy, so these pixels cannot be read or set again
+        // afterwards.
+        texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+        texture2D.hideFlags = HideFlags.HideAndDontSave;
+        return texture2D;
+    }
+
+    /// <summary>
+    /// Draws a 32×32 disc for the slider thumb. Alpha is full up to 14 px from the centre and fades
+    /// out by 15 px. The colour is ivory up to 11 px and teal from 12 px outward, which leaves a
+    /// teal ring about 3 px wide.
+    /// </summary>
+    private Texture2D MakeVolumeThumbTexture()
+    {
+        const int size = 32;
+        Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false)
+        {
+            wrapMode = TextureWrapMode.Clamp,
+            filterMode = FilterMode.Bilinear
+        };
+        Color[] array = new Color[size * size];
+        for (int y = 0; y < size; y++)
+        {
+            for (int x = 0; x < size; x++)
+            {
+                float num = x + 0.5f - (float)size / 2f;
+                float num2 = y + 0.5f - (float)size / 2f;
+                float num3 = Mathf.Sqrt(num * num + num2 * num2);
+                float num4 = Mathf.Clamp01((float)size / 2f - 1f - num3);
+                float t = Mathf.Clamp01((float)size / 2f - 4f - num3);
+                Color color = Color.Lerp(TealMain, IvoryField, t);
+                color.a *= num4;
+                array[y * size + x] = color;
+            }
+        }
+        texture2D.SetPixels(array);
+        texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+        texture2D.hideFlags = HideFlags.HideAndDontSave;
+        return texture2D;
+    }
+
+    /// <summary>
+    /// Draws a decorative track and fill, then lays an IMGUI slider with an invisible track style
+    /// over the whole rect. The slider handles input and returns the new value in 0–1.
+    /// </summary>
+    private float DrawVolumeSlider(Rect rect, float value)
+    {
+        float num = Mathf.Clamp01(value);
+        // The track is inset 10 px on each side and 4 px from the top, and is 8 px tall. Its width
+        // is at least 1 so a narrow rect still draws.
+        Rect rect2 = new Rect(rect.x + 10f, rect.y + 4f, Mathf.Max(1f, rect.width - 20f), 8f);
+        GUI.Box(rect2, GUIContent.none, _volumeTrackStyle);
+        if (num > 0f)
+        {
+            // Any non-zero value shows at least 8 px of fill so its rounded ends stay visible,
+            // capped at the track width. On a 200 px track, 0.02 would give 4 px but draws 8.
+            float num2 = Mathf.Min(rect2.width, Mathf.Max(8f, rect2.width * num));
+            GUI.Box(new Rect(rect2.x, rect2.y, num2, rect2.height), GUIContent.none, _volumeFillStyle);
+        }
+        return GUI.HorizontalSlider(rect, num, 0f, 1f, _sliderTrackStyle, _sliderThumbStyle);
+    }
+
+    /// <summary>
+    /// The equal border on all four sides makes nine-slice scaling keep the rounded corners
+    /// unstretched at any size.
+    /// </summary>
+    private static GUIStyle CreateRoundedBackgroundStyle(GUIStyle basis, Texture2D texture, int edge)
+    {
+        return new GUIStyle(basis)
+        {
+            border = new RectOffset(edge, edge, edge, edge),
+            normal = { background = texture }
+        };
+    }
+
+    /// <summary>
+    /// Builds all textures and styles the first time it runs, and returns at once when _panelStyle
+    /// is set. It reads GUI.skin, which Unity only allows inside OnGUI, so it must be called from
+    /// GUI drawing code.
+    /// </summary>
+    private void EnsureGuiStyles()
+    {
+        if (_panelStyle != null)
+        {
+            return;
+        }
+        _panelTexture = MakeRoundedTexture(IvoryPanel, 19, SoftBorder, 1);
+        _headerTexture = MakeRoundedTexture(IvoryHeader, 17, SoftBorder, 1);
+        _accentTexture = MakeTexture(TealMain);
+        // Border colour equals fill and outline is 0, so this is a plain rounded block.
+        _mutedTexture = MakeRoundedTexture(new Color32(217, 210, 193, byte.MaxValue), 6, new Color32(217, 210, 193, byte.MaxValue), 0);
+        _progressFillTexture = MakeRoundedTexture(TealMain, 6, TealMain, 0);
+        _playingPanelTexture = MakeRoundedTexture(IvoryCard, 13, SoftBorder, 1);
+        _fieldTexture = MakeRoundedTexture(IvoryField, 12, SoftBorder, 1);
+        // The focused field uses the same fill with a 2 px teal outline, so focus shows only as a
+        // border change.
+        _fieldFocusTexture = MakeRoundedTexture(IvoryField, 12, TealMain, 2);
+        _statusTexture = MakeRoundedTexture(new Color32(244, 234, 215, byte.MaxValue), 10, new Color32(230, 215, 189, byte.MaxValue), 1);
+        _buttonTexture = MakeRoundedTexture(TealMain, 12, TealMain, 1);
+        _buttonHoverTexture = MakeRoundedTexture(TealHover, 12, TealHover, 1);
+        _dangerTexture = MakeRoundedTexture(ClayDanger, 12, ClayDanger, 1);
+        _dangerHoverTexture = MakeRoundedTexture(ClayHover, 12, ClayHover, 1);
+        _playingTexture = MakeRoundedTexture(new Color32(218, 241, 231, byte.MaxValue), 10, new Color32(135, 195, 174, byte.MaxValue), 1);
+        _sliderThumbTexture = MakeVolumeThumbTexture();
+        // Each nine-slice border is a few pixels larger than the texture's corner radius, so the
+        // whole curve stays inside the unscaled corners.
+        _panelStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _panelTexture, 22);
+        _headerStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _headerTexture, 20);
+        _summaryCardStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _playingPanelTexture, 16);
+        _progressTrackStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _mutedTexture, 8);
+        _progressFillStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _progressFillTexture, 8);
+        GUIStyle gUIStyle = new GUIStyle(GUI.skin.label)
+        {
+            fontSize = 22,
+            fontStyle = FontStyle.Bold,
+            alignment = TextAnchor.MiddleLeft
+        };
+        gUIStyle.normal.textColor = BrownTitle;
+        _titleStyle = gUIStyle;
+        GUIStyle gUIStyle2 = new GUIStyle(GUI.skin.label)
+        {
+            fontSize = 12,
+            alignment = TextAnchor.MiddleLeft
+        };
+        gUIStyle2.normal.textColor = BrownSubtle;
+        _subtitleStyle = gUIStyle2;
+        GUIStyle gUIStyle3 = new GUIStyle(GUI.skin.label)
+        {
+            fontSize = 13
+        };
+        gUIStyle3.normal.textColor = BrownText;
+        _labelStyle = gUIStyle3;
+        GUIStyle gUIStyle4 = new GUIStyle(GUI.skin.label)
+        {
+            fontSize = 13,
+            wordWrap = true,
+            alignment = TextAnchor.MiddleLeft,
+            padding = new RectOffset(12, 12, 7, 7),
+            border = new RectOffset(14, 14, 14, 14)
+        };
+        gUIStyle4.normal.background = _statusTexture;
+        gUIStyle4.normal.textColor = BrownText;
+        _statusStyle = gUIStyle4;
+        GUIStyle gUIStyle5 = new GUIStyle(GUI.skin.textField)
+        {
+            fontSize = 14,
+            padding = new RectOffset(12, 12, 7, 7),
+            border = new RectOffset(15, 15, 15, 15)
+        };
+        gUIStyle5.normal.background = _fieldTexture;
+        gUIStyle5.normal.textColor = BrownText;
+        gUIStyle5.focused.background = _fieldFocusTexture;
+        gUIStyle5.focused.textColor = BrownText;
+        gUIStyle5.hover.background = _fieldTexture;
+        gUIStyle5.hover.textColor = BrownText;
+        gUIStyle5.active.background = _fieldFocusTexture;
+        gUIStyle5.active.textColor = BrownText;
+        _inputStyle = gUIStyle5;
+        GUIStyle gUIStyle6 = new GUIStyle(GUI.skin.button)
+        {
+            fontSize = 14,
+            fontStyle = FontStyle.Bold,
+            alignment = TextAnchor.MiddleCenter,
+            border = new RectOffset(15, 15, 15, 15)
+        };
+        gUIStyle6.normal.background = _buttonTexture;
+        gUIStyle6.normal.textColor = Color.white;
+        gUIStyle6.hover.background = _buttonHoverTexture;
+        gUIStyle6.hover.textColor = Color.white;
+        gUIStyle6.active.background = _buttonHoverTexture;
+        gUIStyle6.active.textColor = Color.white;
+        gUIStyle6.focused.background = _buttonTexture;
+        gUIStyle6.focused.textColor = Color.white;
+        _buttonStyle = gUIStyle6;
+        // The danger style copies the button style's size, font and border and replaces only
+        // backgrounds and text colours.
+        GUIStyle gUIStyle7 = new GUIStyle(_buttonStyle);
+        gUIStyle7.normal.background = _dangerTexture;
+        gUIStyle7.normal.textColor = Color.white;
+        gUIStyle7.hover.background = _dangerHoverTexture;
+        gUIStyle7.hover.textColor = Color.white;
+        gUIStyle7.active.background = _dangerHoverTexture;
+        gUIStyle7.active.textColor = Color.white;
+        gUIStyle7.focused.background = _dangerTexture;
+        gUIStyle7.focused.textColor = Color.white;
+        _dangerButtonStyle = gUIStyle7;
+        _smallDangerButtonStyle = new GUIStyle(_dangerButtonStyle)
+        {
+            fontSize = 11,
+            wordWrap = true,
+            alignment = TextAnchor.MiddleCenter
+        };
+        // Queue items start from the status style, so they share its status texture and 14 px
+        // border.
+        _queueItemStyle = new GUIStyle(_statusStyle)
+        {
+            fontSize = 12,
+            alignment = TextAnchor.MiddleLeft,
+            wordWrap = true,
+            padding = new RectOffset(12, 12, 8, 8)
+        };
+        GUIStyle gUIStyle8 = new GUIStyle(_queueItemStyle)
+        {
+            fontStyle = FontStyle.Bold
+        };
+        gUIStyle8.normal.background = _playingTexture;
+        gUIStyle8.normal.textColor = new Color32(24, 111, 96, byte.MaxValue);
+        _playingQueueItemStyle = gUIStyle8;
+        GUIStyle gUIStyle9 = new GUIStyle(GUIStyle.none)
+        {
+            border = new RectOffset(8, 8, 3, 3)
+        };
+        gUIStyle9.normal.background = _mutedTexture;
+        _volumeTrackStyle = gUIStyle9;
+        GUIStyle gUIStyle10 = new GUIStyle(GUIStyle.none)
+        {
+            border = new RectOffset(4, 4, 3, 3)
+        };
+        gUIStyle10.normal.background = _progressFillTexture;
+        _volumeFillStyle = gUIStyle10;
+        // The slider track style has no background, so only the boxes drawn in DrawVolumeSlider
+        // are seen. Its fixed height is 16 px.
+        _sliderTrackStyle = new GUIStyle(GUIStyle.none)
+        {
+            fixedHeight = 16f,
+            border = new RectOffset(0, 0, 0, 0),
+            margin = new RectOffset(0, 0, 0, 0),
+            padding = new RectOffset(0, 0, 0, 0)
+        };
+        _sliderTrackStyle.normal.background = null;
+        // The thumb is fixed at 20×20 and shows the 32 px disc texture scaled down in every state.
+        GUIStyle gUIStyle11 = new GUIStyle(GUIStyle.none)
+        {
+            border = new RectOffset(0, 0, 0, 0),
+            fixedWidth = 20f,
+            fixedHeight = 20f,
+            margin = new RectOffset(0, 0, 0, 0),
+            padding = new RectOffset(0, 0, 0, 0)
+        };
+        gUIStyle11.normal.background = _sliderThumbTexture;
+        gUIStyle11.hover.background = _sliderThumbTexture;
+        gUIStyle11.active.background = _sliderThumbTexture;
+        gUIStyle11.focused.background = _sliderThumbTexture;
+        _sliderThumbStyle = gUIStyle11;
+        GUIStyle gUIStyle12 = new GUIStyle(GUI.skin.label)
+        {
+            fontSize = 12,
+            fontStyle = FontStyle.Bold,
+            alignment = TextAnchor.UpperRight,
+            wordWrap = true,
+            padding = new RectOffset(0, 0, 0, 0)
+        };
+        gUIStyle12.normal.background = null;
+        gUIStyle12.normal.textColor = new Color(0.98f, 0.98f, 0.94f, 1f);
+        _nowPlayingStyle = gUIStyle12;
+        // The shadow variant copies the now-playing layout and changes only the text to 80 %
+        // opaque black.
+        GUIStyle gUIStyle13 = new GUIStyle(_nowPlayingStyle);
+        gUIStyle13.normal.background = null;
+        gUIStyle13.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
+        _nowPlayingShadowStyle = gUIStyle13;
+    }
+}
