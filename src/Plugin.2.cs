@@ -23,7 +23,6 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Networking;
 
 using Unity.Collections;
 using Unity.Netcode;

@@ -24,7 +24,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.SceneManagement;
 using UnityEngine.Video;
 

@@ -20,7 +20,6 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.Video;
 using System.Linq;
 using AudioRolloffMode = UnityEngine.AudioRolloffMode;

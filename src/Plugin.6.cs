@@ -20,8 +20,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.EventSystems;
 using UnityEngine.Video;
 
 namespace LethalTubeTV

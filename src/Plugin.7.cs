@@ -24,7 +24,6 @@ using PlayerControllerB = global::GameNetcodeStuff.PlayerControllerB;
 using Object = System.Object;
 using Array = System.Array;
 using UnityEngine;
-using UnityEngine.Networking;
 using UnityEngine.Video;
 
 namespace LethalTubeTV
@@ -248,7 +247,7 @@ namespace LethalTubeTV
                         _tvResolution.Value,
                         progress =>
                         {
-                            EnqueueOnMain(() =>
+                            _mainThreadActions.Enqueue(() =>
                             {
                                 // Progress messages that arrive after the item was removed are
                                 // dropped.
@@ -259,13 +258,13 @@ namespace LethalTubeTV
                             });
                         });
 
-                    EnqueueOnMain(() => HandlePreloadCompleted(nextItem, result));
+                    _mainThreadActions.Enqueue(() => HandlePreloadCompleted(nextItem, result));
                 }
                 catch (Exception ex)
                 {
                     // An exception becomes a failed result, so the same completion path still
                     // clears _preloadWorkerRunning and the queue does not stall.
-                    EnqueueOnMain(() => HandlePreloadCompleted(nextItem, PipelineResult.Fail("오류: " + ex.Message)));
+                    _mainThreadActions.Enqueue(() => HandlePreloadCompleted(nextItem, PipelineResult.Fail("오류: " + ex.Message)));
                 }
             });
         }
@@ -800,7 +799,7 @@ namespace LethalTubeTV
         /// </summary>
         private void EndQueueSession(string status)
         {
-            RestoreAllSyncedDevices(reattach: true);
+            RestoreAllSyncedDevices(true);
             _ownsPlayback = false;
             _mediaReady = false;
             _currentUrl = string.Empty;

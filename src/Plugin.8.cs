@@ -553,7 +553,7 @@ namespace LethalTubeTV
                 // The restores sit in a try with an empty catch, so the texture cleanup below
                 // still runs if one of them throws.
                 ShutdownNetworkSync();
-                RestoreAllSyncedDevices(immediate: true);
+                RestoreAllSyncedDevices(true);
                 RestoreVanillaTvAudio();
                 RestoreVanillaVideoPlayer();
             }
@@ -614,7 +614,7 @@ namespace LethalTubeTV
                 _currentTitle = string.Empty;
                 // The shared playback clock is set back to zero.
                 ResetSharedPlaybackClock(0d);
-                RestoreAllSyncedDevices(immediate: true);
+                RestoreAllSyncedDevices(true);
                 _ownsPlayback = false;
                 _mediaReady = false;
 
@@ -663,7 +663,7 @@ namespace LethalTubeTV
 
                     if (_tv.tvOn)
                     {
-                        ShowIdleLogo(applyToScreen: true);
+                        ShowIdleLogo(true);
                     }
                 }
 

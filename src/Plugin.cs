@@ -21,8 +21,6 @@ using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Networking;
-using UnityEngine.Rendering;
 using UnityEngine.Video;
 
 namespace LethalTubeTV
@@ -78,7 +76,6 @@ namespace LethalTubeTV
         private float _networkFailedCurrentRetryAt;
         private float _nextPresenceMessageAt;
         private bool _lastPresenceOn;
-        private static int _suppressQuickMenuThroughFrame;
 
         /// <summary>
         /// True only while a NetworkManager has been captured by InitializeNetworkSync and is still
@@ -179,17 +176,11 @@ namespace LethalTubeTV
         private bool _showQueuePanel;
         private Vector2 _queueScroll;
 
-        private static readonly Dictionary<string, string> StatusEnglish;
 
-        private static readonly KeyValuePair<string, string>[] StatusPrefixEnglish;
 
-        private static readonly Dictionary<string, string> JapaneseTexts;
 
-        private static readonly Dictionary<string, string> ChineseSimplifiedTexts;
 
-        private static readonly KeyValuePair<string, string>[] JapanesePrefixes;
 
-        private static readonly KeyValuePair<string, string>[] ChineseSimplifiedPrefixes;
 
         /// <summary>
         /// Defaults to "Korean" before config is bound. The Use* checks below compare
@@ -264,18 +255,6 @@ namespace LethalTubeTV
         private bool _toolSetupStarted;
         private bool _toolSetupFinished;
 
-        private static readonly Color IvoryPanel;
-        private static readonly Color IvoryHeader;
-        private static readonly Color IvoryCard;
-        private static readonly Color IvoryField;
-        private static readonly Color TealMain;
-        private static readonly Color TealHover;
-        private static readonly Color BrownTitle;
-        private static readonly Color BrownText;
-        private static readonly Color BrownSubtle;
-        private static readonly Color SoftBorder;
-        private static readonly Color ClayDanger;
-        private static readonly Color ClayHover;
 
         /// <summary>
         /// Validates a URL received over the network. It does a cheap empty/length check first, so

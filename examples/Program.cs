@@ -1,0 +1,66 @@
+// The example's console: starts the plugin as the host game would (see GameWorld), then reads the
+// player's input from standard input, one line each, and ticks frames.
+using System;
+using System.Globalization;
+using Example;
+using UnityEngine;
+
+var world = GameWorld.Start();
+Console.WriteLine("Ready. Commands: key H | type TEXT | click LABEL[#N] | slider N VALUE | frames N | move X Y Z | crouch | quickmenu | screen | quit");
+
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    line = line.Trim();
+    if (line.Length == 0 || line.StartsWith("#")) continue;
+    int space = line.IndexOf(' ');
+    string command = space < 0 ? line : line.Substring(0, space);
+    string rest = space < 0 ? string.Empty : line.Substring(space + 1);
+    switch (command)
+    {
+        case "key":
+            EngineLoop.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), rest, true));
+            EngineLoop.Tick();
+            break;
+        case "type":
+            EngineLoop.TypeText(rest);
+            EngineLoop.Tick();
+            break;
+        case "click":
+            EngineLoop.Click(rest);
+            EngineLoop.Tick();
+            if (EngineLoop.LastClickMissed) Console.WriteLine("No enabled button labelled '" + rest + "'.");
+            break;
+        case "slider":
+            string[] slider = rest.Split(' ');
+            EngineLoop.SetSlider(int.Parse(slider[0]), float.Parse(slider[1], CultureInfo.InvariantCulture));
+            EngineLoop.Tick();
+            break;
+        case "frames":
+            for (int i = int.Parse(rest); i > 0; i--) EngineLoop.Tick();
+            break;
+        case "move":
+            string[] p = rest.Split(' ');
+            world.Player.transform.position = new Vector3(float.Parse(p[0], CultureInfo.InvariantCulture), float.Parse(p[1], CultureInfo.InvariantCulture), float.Parse(p[2], CultureInfo.InvariantCulture));
+            EngineLoop.Tick();
+            break;
+        case "crouch":
+            world.Crouch();
+            Console.WriteLine("crouching: " + world.Player.isCrouching);
+            break;
+        case "quickmenu":
+            world.QuickMenu.isMenuOpen = false;
+            world.QuickMenu.OpenQuickMenu();
+            Console.WriteLine("quick menu open: " + world.QuickMenu.isMenuOpen);
+            break;
+        case "screen":
+            foreach (GuiDraw draw in EngineLoop.LastScreen) Console.WriteLine(draw);
+            Console.WriteLine("--");
+            break;
+        case "quit":
+            return;
+        default:
+            Console.WriteLine("Unknown command: " + command);
+            break;
+    }
+}
