@@ -6,7 +6,7 @@ using Example;
 using UnityEngine;
 
 var world = GameWorld.Start();
-Console.WriteLine("Ready. Commands: key H | type TEXT | click LABEL[#N] | slider N VALUE | frames N | move X Y Z | crouch | quickmenu | screen | quit");
+Console.WriteLine("Ready. Commands: key H | type TEXT | click LABEL[#N] | slider N VALUE | frames N (real time) | move X Y Z | crouch | quickmenu | tvpower | boombox | radio | screen | quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -37,7 +37,7 @@ while ((line = Console.ReadLine()) != null)
             EngineLoop.Tick();
             break;
         case "frames":
-            for (int i = int.Parse(rest); i > 0; i--) EngineLoop.Tick();
+            for (int i = int.Parse(rest); i > 0; i--) { EngineLoop.Tick(); System.Threading.Thread.Sleep((int)(EngineLoop.FrameSeconds * 1000)); }
             break;
         case "move":
             string[] p = rest.Split(' ');
@@ -52,6 +52,21 @@ while ((line = Console.ReadLine()) != null)
             world.QuickMenu.isMenuOpen = false;
             world.QuickMenu.OpenQuickMenu();
             Console.WriteLine("quick menu open: " + world.QuickMenu.isMenuOpen);
+            break;
+        case "tvpower":
+            world.Tv.TurnTVOnOff(!world.Tv.tvOn);
+            EngineLoop.Tick();
+            Console.WriteLine("TV on: " + world.Tv.tvOn);
+            break;
+        case "boombox":
+            world.Boombox.StartMusic(!world.Boombox.isPlayingMusic);
+            EngineLoop.Tick();
+            Console.WriteLine("boombox playing: " + world.Boombox.isPlayingMusic);
+            break;
+        case "radio":
+            world.Cruiser.radioOn = !world.Cruiser.radioOn;
+            EngineLoop.Tick();
+            Console.WriteLine("cruiser radio on: " + world.Cruiser.radioOn);
             break;
         case "screen":
             foreach (GuiDraw draw in EngineLoop.LastScreen) Console.WriteLine(draw);

@@ -242,9 +242,10 @@ namespace LethalTubeTV
             {
                 try
                 {
-                    PipelineResult result = _pipeline.DownloadAndConvert(
+                    PipelineResult result = _pipeline.PreloadForQueue(
                         nextItem.Url,
                         _tvResolution.Value,
+                        itemId,
                         progress =>
                         {
                             _mainThreadActions.Enqueue(() =>
