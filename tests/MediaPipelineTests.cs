@@ -53,4 +53,26 @@ public class MediaPipelineTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void DownloadAndConvertFailsWithTheFailingStepsMessage()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "ltt-pipeline-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            var pipeline = new MediaPipeline(dir, new ManualLogSource("test"));
+            Assert.Equal("필수 도구를 찾지 못했습니다.", pipeline.DownloadAndConvert("https://youtu.be/aaa", 480, null).Message);
+
+            Media.InstallTools(Path.Combine(dir, "tools"));
+            Assert.StartsWith("영상 다운로드 실패: ERROR: [youtube] nope: Video unavailable", pipeline.DownloadAndConvert("https://youtu.be/nope", 480, null).Message);
+
+            // An odd frame size that the site's VP9 allows and H.264 in 4:2:0 refuses.
+            Media.Clip("odd", "Odd size", 1, "321x241", "-c:v libvpx-vp9 -c:a libopus", "webm");
+            PipelineResult odd = pipeline.DownloadAndConvert("https://youtu.be/odd", 480, null);
+            Assert.False(odd.Ok);
+            Assert.StartsWith("ffmpeg 변환 실패: ", odd.Message);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
