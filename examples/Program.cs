@@ -6,7 +6,7 @@ using Example;
 using UnityEngine;
 
 var world = GameWorld.Start();
-Console.WriteLine("Ready. Commands: key H | type TEXT | click LABEL[#N] | slider N VALUE | frames N (real time) | move X Y Z | crouch | quickmenu | tvpower | boombox | radio | screen | quit");
+Console.WriteLine("Ready. Commands: key H | type TEXT | click LABEL[#N] | slider N VALUE | frames N (real time) | move X Y Z | crouch | quickmenu | tvpower | boombox | pocket | radio | lobby | screen | quit");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -62,6 +62,18 @@ while ((line = Console.ReadLine()) != null)
             world.Boombox.StartMusic(!world.Boombox.isPlayingMusic);
             EngineLoop.Tick();
             Console.WriteLine("boombox playing: " + world.Boombox.isPlayingMusic);
+            break;
+        case "pocket":
+            world.Boombox.PocketItem();
+            EngineLoop.Tick();
+            Console.WriteLine("boombox pocketed, playing: " + world.Boombox.isPlayingMusic);
+            break;
+        case "lobby":
+            // The host leaves the session for the lobby and hosts a new one, as the host game does.
+            world.Network.Shutdown();
+            EngineLoop.Tick();
+            world.Network.StartHost();
+            EngineLoop.Tick();
             break;
         case "radio":
             world.Cruiser.radioOn = !world.Cruiser.radioOn;

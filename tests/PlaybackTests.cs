@@ -2,29 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.Video;
 using Xunit;
 
 public class PlaybackTests : Session
 {
-    static bool TvPlays(string file) { return Resources.FindObjectsOfTypeAll<VideoPlayer>().Any(v => v.isPlaying && v.url.EndsWith(file)); }
-    bool BoomboxPlays() { return World.Boombox.GetComponentsInChildren<AudioSource>().Any(a => a.isPlaying && a.clip != null && a.clip.name == "LethalTubeTV_SynchronizedAudio"); }
-
-    void Start()
-    {
-        Media.InstallTools(Media.PluginTools);
-        StartGame();
-        World.Tv.TurnTVOnOff(true);
-        World.Boombox.StartMusic(true);
-        Key(KeyCode.H);
-    }
-
-    /// <summary>Adds the URL from the window, again while the window asks to wait for the tool setup.</summary>
-    static void Add(string url)
-    {
-        Media.Until(() => { Type(url); Click("＋  추가 / 재생"); return !Screen().Contains("필수 도구를 자동으로 준비 중입니다."); });
-    }
-
     [Fact]
     public void ToolSetupReportsReadyOrItsFailureInTheWindow()
     {
@@ -46,7 +27,7 @@ public class PlaybackTests : Session
     public void AddPlaysTheVideoOnTheTvAndItsSoundOnTheBoombox()
     {
         Media.Clip("aaa", "Test one", 2);
-        Start();
+        StartWithDevicesOn();
         Add("https://notyoutube.com/watch?v=aaa");
         Assert.Contains("v0.1에서는 YouTube 링크만 지원해.", Screen());
 
@@ -60,7 +41,7 @@ public class PlaybackTests : Session
     {
         Media.Clip("long", "Long one", 8);
         Media.Clip("bbb", "Webm two", 2, codecs: "-c:v libvpx-vp9 -c:a libopus", ext: "webm");
-        Start();
+        StartWithDevicesOn();
         Add("https://youtu.be/long");
         Media.Until(() => TvPlays("current.mp4"));
         Add("https://www.youtube.com/watch?v=bbb");
@@ -75,7 +56,7 @@ public class PlaybackTests : Session
     {
         Media.Clip("aaa", "Test one", 2);
         Media.Clip("bbb", "Webm two", 2, codecs: "-c:v libvpx-vp9 -c:a libopus", ext: "webm");
-        Start();
+        StartWithDevicesOn();
         Add("https://youtu.be/aaa");
         Add("https://youtu.be/bbb");
         Media.Until(() => TvPlays("queue_1.mp4"));

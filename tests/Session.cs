@@ -4,6 +4,7 @@ using System.Linq;
 using Example;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.Video;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -35,6 +36,24 @@ public abstract class Session : IDisposable
     protected static string Screen() { return string.Join("\n", EngineLoop.LastScreen); }
     protected static bool WindowOpen() { return EngineLoop.LastScreen.Any(d => d.Kind == "button" && d.Text == "×"); }
     protected string ConfigFile() { return Path.Combine(Root, "config", "elnevex.lethaltubetv.cfg"); }
+
+    protected static bool TvPlays(string file) { return Resources.FindObjectsOfTypeAll<VideoPlayer>().Any(v => v.isPlaying && v.url.EndsWith(file)); }
+    protected bool BoomboxPlays() { return World.Boombox.GetComponentsInChildren<AudioSource>().Any(a => a.isPlaying && a.clip != null && a.clip.name == "LethalTubeTV_SynchronizedAudio"); }
+
+    protected void StartWithDevicesOn()
+    {
+        Media.InstallTools(Media.PluginTools);
+        StartGame();
+        World.Tv.TurnTVOnOff(true);
+        World.Boombox.StartMusic(true);
+        Key(KeyCode.H);
+    }
+
+    /// <summary>Adds the URL from the window, again while the window asks to wait for the tool setup.</summary>
+    protected static void Add(string url)
+    {
+        Media.Until(() => { Type(url); Click("＋  추가 / 재생"); return !Screen().Contains("필수 도구를 자동으로 준비 중입니다."); });
+    }
 
     public void Dispose()
     {
