@@ -23,8 +23,8 @@ namespace Example
         public QuickMenuManager QuickMenu;
         public IngamePlayerSettings Settings;
 
-        /// <summary>Loads the plugin and lays out a round; the network starts as host unless a transport is given.</summary>
-        public static GameWorld Start(Transport clientTransport = null)
+        /// <summary>Loads the plugin and lays out a round; the network starts as host (on the transport, if given) or as client.</summary>
+        public static GameWorld Start(Transport transport = null, bool asClient = false)
         {
             var world = new GameWorld();
             // BepInEx: one manager object holding each plugin component; Awake applies the patches.
@@ -37,8 +37,8 @@ namespace Example
             // The game's first frame runs GameNetworkManager.Start.
             EngineLoop.Tick();
 
-            if (clientTransport == null) world.Network.StartHost();
-            else world.Network.StartClient(clientTransport);
+            if (asClient) world.Network.StartClient(transport);
+            else world.Network.StartHost(transport);
 
             world.Round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
 

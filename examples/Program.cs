@@ -1,16 +1,33 @@
 // The example's console: starts the plugin as the host game would (see GameWorld), then reads the
 // player's input from standard input, one line each, and ticks frames.
 using System;
+using System.Collections.Concurrent;
 using System.Globalization;
+using System.Linq;
+using System.Threading;
 using Example;
+using Unity.Netcode;
 using UnityEngine;
 
-var world = GameWorld.Start();
+// --host or --client: the game is networked with another example process over 127.0.0.1:PORT (--port, 7777 by default).
+bool asClient = args.Contains("--client"), asHost = args.Contains("--host");
+int portAt = Array.IndexOf(args, "--port");
+int port = portAt >= 0 ? int.Parse(args[portAt + 1]) : 7777;
+var world = GameWorld.Start(asClient ? TcpTransport.Client(port) : asHost ? TcpTransport.Host(port) : null, asClient);
+if ((asClient || asHost) && !world.Network.IsListening)
+{
+    Console.WriteLine("Could not " + (asClient ? "connect to" : "listen on") + " 127.0.0.1:" + port + ".");
+    return 1;
+}
 Console.WriteLine("Ready. Commands: key H | type TEXT | click LABEL[#N] | slider N VALUE | frames N (real time) | move X Y Z | crouch | quickmenu | tvpower | boombox | pocket | radio | lobby | screen | quit");
 
-string line;
-while ((line = Console.ReadLine()) != null)
+// Lines are read aside; while none is waiting, frames pass in real time, so the game (and its
+// network) keeps running between commands.
+var lines = new BlockingCollection<string>();
+new Thread(() => { string read; while ((read = Console.ReadLine()) != null) lines.Add(read); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+while (!lines.IsCompleted)
 {
+    if (!lines.TryTake(out string line, (int)(EngineLoop.FrameSeconds * 1000))) { EngineLoop.Tick(); continue; }
     line = line.Trim();
     if (line.Length == 0 || line.StartsWith("#")) continue;
     int space = line.IndexOf(' ');
@@ -72,7 +89,7 @@ while ((line = Console.ReadLine()) != null)
             // The host leaves the session for the lobby and hosts a new one, as the host game does.
             world.Network.Shutdown();
             EngineLoop.Tick();
-            world.Network.StartHost();
+            world.Network.StartHost(asHost ? TcpTransport.Host(port) : null);
             EngineLoop.Tick();
             break;
         case "radio":
@@ -85,9 +102,10 @@ while ((line = Console.ReadLine()) != null)
             Console.WriteLine("--");
             break;
         case "quit":
-            return;
+            return 0;
         default:
             Console.WriteLine("Unknown command: " + command);
             break;
     }
 }
+return 0;

@@ -15,10 +15,10 @@ public abstract class Session : IDisposable
     protected readonly string Root = Path.Combine(Path.GetTempPath(), "plugin-tests-" + Guid.NewGuid().ToString("N"));
     protected GameWorld World;
 
-    protected GameWorld StartGame()
+    protected GameWorld StartGame(Unity.Netcode.Transport transport = null)
     {
         Environment.SetEnvironmentVariable("BEPINEX_ROOT", Root);
-        World = GameWorld.Start();
+        World = GameWorld.Start(transport);
         return World;
     }
 

@@ -70,7 +70,7 @@ namespace Unity.Netcode
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
-            int size = Marshal.SizeOf<T>();
+            int size = System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
             value = MemoryMarshal.Read<T>(Take(size));
         }
 
@@ -158,14 +158,21 @@ namespace Unity.Netcode
             Begin(transport ?? new LoopbackTransport(), true);
             LocalClientId = ServerClientId;
             _clients.Add(ServerClientId);
-            return Transport.Start(this);
+            return Opened();
         }
 
         /// <summary>Starts as a client; the id comes from the host once connected.</summary>
         public bool StartClient(Transport transport)
         {
             Begin(transport, false);
-            return Transport.Start(this);
+            return Opened();
+        }
+
+        private bool Opened()
+        {
+            if (Transport.Start(this)) return true;
+            Shutdown();
+            return false;
         }
 
         private void Begin(Transport transport, bool host)
