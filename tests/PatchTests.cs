@@ -49,7 +49,7 @@ public class PatchTests : Session
     public void LeavingTheSessionResetsQueueHistoryAndPlayback()
     {
         Media.Clip("aaa", "Test one", 2);
-        Media.Clip("long", "Long one", 8);
+        Media.Clip("long", "Long one", 20);
         StartWithDevicesOn();
         Add("https://youtu.be/aaa");
         Media.Until(() => TvPlays("current.mp4"));

@@ -39,7 +39,7 @@ public class PlaybackTests : Session
     [Fact]
     public void QueuedItemsArePreloadedWhileAnotherPlays()
     {
-        Media.Clip("long", "Long one", 8);
+        Media.Clip("long", "Long one", 20);
         Media.Clip("bbb", "Webm two", 2, codecs: "-c:v libvpx-vp9 -c:a libopus", ext: "webm");
         StartWithDevicesOn();
         Add("https://youtu.be/long");

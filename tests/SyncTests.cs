@@ -7,11 +7,11 @@ using Xunit;
 /// <summary>This process's game is the host; a RemotePlayer joins it over loopback TCP.</summary>
 public class SyncTests : Session
 {
-    /// <summary>The host starts with its window and playlist open and the videos added from it, each one downloaded.</summary>
+    /// <summary>The host starts with its window and playlist open and the videos added from it, each one downloaded; then a client joins.</summary>
     private RemotePlayer HostWith(params string[] ids)
     {
         Media.Clip("aaa", "Test one", 2);
-        Media.Clip("long", "Long one", 8);
+        Media.Clip("long", "Long one", 20);
         Media.Clip("ccc", "Third clip", 2);
         int port = RemotePlayer.FreePort();
         Media.InstallTools(Media.PluginTools);
@@ -21,7 +21,10 @@ public class SyncTests : Session
         Click("재생 목록");
         foreach (string id in ids) Add("https://youtu.be/" + id);
         Media.Until(() => !Screen().Contains("제목을 불러오는 중...") && TvPlays(".mp4"));
-        return new RemotePlayer(port);
+        var client = new RemotePlayer(port);
+        // The client's window lists the host's current video once the handshake and a snapshot are through.
+        client.Sees("label: ▶  재생 중");
+        return client;
     }
 
     [Fact]

@@ -7,7 +7,7 @@ public class WindowTests : Session
 {
     static void Clips()
     {
-        Media.Clip("long", "Long one", 8);
+        Media.Clip("long", "Long one", 20);
         Media.Clip("aaa", "Test one", 2);
         Media.Clip("ccc", "Third clip", 2);
     }
@@ -121,7 +121,7 @@ public class WindowTests : Session
     [Fact]
     public void NowPlayingHudShowsWithinItsDistanceOfAPlayingDevice()
     {
-        Media.Clip("long", "Long one", 8);
+        Media.Clip("long", "Long one", 20);
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile()));
         File.WriteAllText(ConfigFile(), "[UI]\nNowPlayingHudDistance = 5\n");
         StartWithDevicesOn();
