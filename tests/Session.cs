@@ -40,10 +40,10 @@ public abstract class Session : IDisposable
     protected static bool TvPlays(string file) { return Resources.FindObjectsOfTypeAll<VideoPlayer>().Any(v => v.isPlaying && v.url.EndsWith(file)); }
     protected bool BoomboxPlays() { return World.Boombox.GetComponentsInChildren<AudioSource>().Any(a => a.isPlaying && a.clip != null && a.clip.name == "LethalTubeTV_SynchronizedAudio"); }
 
-    protected void StartWithDevicesOn()
+    protected void StartWithDevicesOn(Unity.Netcode.Transport transport = null)
     {
         Media.InstallTools(Media.PluginTools);
-        StartGame();
+        StartGame(transport);
         World.Tv.TurnTVOnOff(true);
         World.Boombox.StartMusic(true);
         Key(KeyCode.H);

@@ -14,10 +14,7 @@ public class SyncTests : Session
         Media.Clip("long", "Long one", 20);
         Media.Clip("ccc", "Third clip", 2);
         int port = RemotePlayer.FreePort();
-        Media.InstallTools(Media.PluginTools);
-        StartGame(TcpTransport.Host(port));
-        World.Tv.TurnTVOnOff(true);
-        Key(KeyCode.H);
+        StartWithDevicesOn(TcpTransport.Host(port));
         Click("재생 목록");
         foreach (string id in ids) Add("https://youtu.be/" + id);
         Media.Until(() => !Screen().Contains("제목을 불러오는 중...") && TvPlays(".mp4"));
