@@ -23,17 +23,19 @@ namespace Unity.Netcode
         internal abstract void Stop();
 
         protected void Deliver(ulong sender, string name, byte[] payload) { Manager.CustomMessagingManager.Deliver(sender, name, payload); }
+
+        // A message a peer sends to itself waits for the next poll.
+        protected readonly Queue<(string Name, byte[] Payload)> ToSelf = new Queue<(string, byte[])>();
+        protected void DeliverToSelf() { while (ToSelf.Count > 0) { var m = ToSelf.Dequeue(); Deliver(Manager.LocalClientId, m.Name, m.Payload); } }
     }
 
     public sealed class LoopbackTransport : Transport
     {
-        private readonly Queue<(string Name, byte[] Payload)> _self = new Queue<(string, byte[])>();
-
         protected override bool Open() { return true; }
-        internal override void Send(ulong clientId, string name, byte[] payload) { if (clientId == Manager.LocalClientId) _self.Enqueue((name, payload)); }
-        internal override void Poll() { while (_self.Count > 0) { var m = _self.Dequeue(); Deliver(Manager.LocalClientId, m.Name, m.Payload); } }
+        internal override void Send(ulong clientId, string name, byte[] payload) { if (clientId == Manager.LocalClientId) ToSelf.Enqueue((name, payload)); }
+        internal override void Poll() { DeliverToSelf(); }
         internal override void Disconnect(ulong clientId, string reason) { }
-        internal override void Stop() { _self.Clear(); }
+        internal override void Stop() { ToSelf.Clear(); }
     }
 
     /// <summary>
@@ -49,7 +51,6 @@ namespace Unity.Netcode
         private readonly int _port;
         private readonly Dictionary<ulong, BinaryWriter> _peers = new Dictionary<ulong, BinaryWriter>();
         private readonly ConcurrentQueue<Action> _arrived = new ConcurrentQueue<Action>();
-        private readonly Queue<(string Name, byte[] Payload)> _self = new Queue<(string, byte[])>();
         private TcpListener _listener;
         private ulong _nextClientId = 1;
         private volatile bool _stopped;
@@ -153,7 +154,7 @@ namespace Unity.Netcode
 
         internal override void Send(ulong clientId, string name, byte[] payload)
         {
-            if (_host && clientId == Manager.LocalClientId) { _self.Enqueue((name, payload)); return; }
+            if (_host && clientId == Manager.LocalClientId) { ToSelf.Enqueue((name, payload)); return; }
             BinaryWriter writer;
             lock (_peers) if (!_peers.TryGetValue(clientId, out writer)) return;
             try
@@ -165,7 +166,7 @@ namespace Unity.Netcode
 
         internal override void Poll()
         {
-            while (_self.Count > 0) { var m = _self.Dequeue(); Deliver(Manager.LocalClientId, m.Name, m.Payload); }
+            DeliverToSelf();
             while (!_stopped && _arrived.TryDequeue(out Action action)) action();
         }
 
@@ -184,7 +185,7 @@ namespace Unity.Netcode
             _stopped = true;
             _listener?.Stop();
             lock (_peers) { foreach (BinaryWriter writer in _peers.Values) writer.BaseStream.Close(); _peers.Clear(); }
-            _self.Clear();
+            ToSelf.Clear();
         }
     }
 }
