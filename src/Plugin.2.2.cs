@@ -91,7 +91,7 @@ namespace LethalTubeTV
                 // committed.
                 if (revision <= _remoteSnapshotRevision) return;
                 // An invalid current URL rejects the whole snapshot, queue and history included.
-                if (hasSession && !TryValidateReceivedYouTubeUrl(currentUrl, out currentUrl, "host snapshot current track"))
+                if (hasSession && !string.IsNullOrWhiteSpace(currentUrl) && !TryValidateReceivedYouTubeUrl(currentUrl, out currentUrl, "host snapshot current track"))
                 {
                     _status = "방장으로부터 유효하지 않은 YouTube URL을 받아 무시했습니다.";
                     return;
@@ -170,7 +170,7 @@ namespace LethalTubeTV
 
         private void ApplyRemoteCurrentState(bool hasSession, string currentUrl, string currentTitle)
         {
-            if (hasSession && !TryValidateReceivedYouTubeUrl(currentUrl, out currentUrl, "remote current-state apply"))
+            if (hasSession && !string.IsNullOrWhiteSpace(currentUrl) && !TryValidateReceivedYouTubeUrl(currentUrl, out currentUrl, "remote current-state apply"))
             {
                 _status = "방장으로부터 유효하지 않은 YouTube URL을 받아 무시했습니다.";
                 return;
@@ -327,6 +327,8 @@ namespace LethalTubeTV
                 // created for it.
                 if (!byId.TryGetValue(state.Id, out QueuedVideo q) || !string.Equals(q.Url, state.Url, StringComparison.Ordinal))
                 {
+                    // The replaced local entry is dropped like one the host no longer lists.
+                    if (q != null) { q.Removed = true; if (!string.IsNullOrWhiteSpace(q.CachedPath)) _pipeline.DeleteCachedFile(q.CachedPath); }
                     q = new QueuedVideo { Id = state.Id, Url = state.Url, Title = string.IsNullOrWhiteSpace(state.Title) ? "제목을 불러오는 중..." : state.Title, PreloadStatus = "미리 받기 대기" };
                 }
                 else if (!string.IsNullOrWhiteSpace(state.Title) && state.Title != "제목을 불러오는 중...") q.Title = state.Title;

@@ -43,7 +43,7 @@ namespace LethalTubeTV
                 if (revision <= _remoteSnapshotRevision) return;
 
                 string currentUrl;
-                if (hasSession)
+                if (hasSession && !string.IsNullOrWhiteSpace(currentUrlRaw))
                 {
                     if (!TryValidateReceivedYouTubeUrl(currentUrlRaw, out currentUrl, "host snapshot current track"))
                     {
@@ -122,7 +122,7 @@ namespace LethalTubeTV
         {
             // Validation runs again here because this method can also be called with unnormalised
             // input; it writes the normalised URL back into currentUrl.
-            if (hasSession && !TryValidateReceivedYouTubeUrl(currentUrl, out currentUrl, "remote current-state apply"))
+            if (hasSession && !string.IsNullOrWhiteSpace(currentUrl) && !TryValidateReceivedYouTubeUrl(currentUrl, out currentUrl, "remote current-state apply"))
             {
                 _status = "방장으로부터 유효하지 않은 YouTube URL을 받아 무시했습니다.";
                 return;
@@ -290,6 +290,8 @@ namespace LethalTubeTV
                 // state is never reused for another video.
                 if (!existing.TryGetValue(remote.Id, out var item) || !string.Equals(item.Url, remote.Url, StringComparison.Ordinal))
                 {
+                    // The replaced local item is dropped like one the host no longer lists.
+                    if (item != null) { item.Removed = true; if (!string.IsNullOrWhiteSpace(item.CachedPath)) _pipeline.DeleteCachedFile(item.CachedPath); }
                     item = new QueuedVideo
                     {
                         Id = remote.Id,

@@ -220,7 +220,7 @@ namespace LethalTubeTV
                 // one is stale or duplicate and is dropped; for example, after revision 7, a
                 // second 7 or a 6 is ignored.
                 if (revision <= _remoteSnapshotRevision) return;
-                if (hasCurrent)
+                if (hasCurrent && !string.IsNullOrWhiteSpace(currentUrl))
                 {
                     string normalizedRemoteCurrentUrl;
                     // An invalid current URL rejects the whole snapshot, so even the revision
@@ -315,7 +315,7 @@ namespace LethalTubeTV
 
         private void ApplyRemoteCurrentState(bool hasSession, string currentUrl, string currentTitle)
         {
-            if (hasSession)
+            if (hasSession && !string.IsNullOrWhiteSpace(currentUrl))
             {
                 string normalizedRemoteCurrentUrl;
                 if (!TryValidateReceivedYouTubeUrl(currentUrl, out normalizedRemoteCurrentUrl, "remote current-state apply"))
@@ -457,6 +457,8 @@ namespace LethalTubeTV
                 // state; otherwise a fresh item waiting for preload is created.
                 if (!existing.TryGetValue(remote.Id, out q) || !string.Equals(q.Url, remote.Url, StringComparison.Ordinal))
                 {
+                    // The replaced local item is dropped like one the host no longer lists.
+                    if (q != null) { q.Removed = true; if (!string.IsNullOrWhiteSpace(q.CachedPath)) _pipeline.DeleteCachedFile(q.CachedPath); }
                     q = new QueuedVideo { Id = remote.Id, Url = remote.Url, Title = string.IsNullOrWhiteSpace(remote.Title) ? "제목을 불러오는 중..." : remote.Title, PreloadStatus = "미리 받기 대기" };
                 }
                 else if (!string.IsNullOrWhiteSpace(remote.Title) && remote.Title != "제목을 불러오는 중...") q.Title = remote.Title;

@@ -91,6 +91,25 @@ public class SyncTests : Session
     }
 
     [Fact]
+    public void ClientTakesTheHostsSnapshotWhileTheHostWaitsForItsNextItem()
+    {
+        Media.Clip("aaa", "Test one", 2);
+        // Its conversion outlasts aaa, so the host waits with no current video.
+        Media.Clip("slow", "Slow one", 150, "640x480", "-c:v libvpx-vp9 -deadline realtime -cpu-used 8 -c:a libopus", "webm");
+        int port = RemotePlayer.FreePort();
+        StartWithDevicesOn(TcpTransport.Host(port));
+        Click("재생 목록");
+        using var client = new RemotePlayer(port);
+        Add("https://youtu.be/aaa");
+        Add("https://youtu.be/slow");
+        Media.Until(() => Screen().Contains("다음 영상 미리 받기 마무리 중"), 60);
+
+        client.Sees("✓  Test one");
+        Assert.Contains("다음 영상 미리 받기 마무리 중", Screen());
+        Media.Until(() => Screen().Contains("▶  재생 중\n    Slow one"), 60);
+    }
+
+    [Fact]
     public void HostRefusesAReceivedUrlThatFailsItsCheck()
     {
         var log = new StringWriter();
