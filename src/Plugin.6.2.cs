@@ -42,7 +42,7 @@ namespace LethalTubeTV
 
             // Shuffle resets both ids to -1, so it is disabled while a wait or skip targets a
             // specific item, to avoid dropping that pending switch.
-            bool canShuffle = _queue.Count > 1 && _waitingForNextReadyId < 0 && _skipWhenReadyId < 0;
+            bool canShuffle = _queue.Count + activeHistory.Count > 1 && _waitingForNextReadyId < 0 && _skipWhenReadyId < 0;
             GUI.enabled = canShuffle;
             if (GUI.Button(new Rect(panel.xMax - 118f, panel.y + 12f, 100f, 32f), L("셔플", "SHUFFLE"), _buttonStyle))
             {
@@ -542,10 +542,20 @@ namespace LethalTubeTV
             Task.Run(() =>
             {
                 string normalized = item.Url;
-                PipelineResult result = _pipeline.DownloadAndConvert(normalized, _tvResolution.Value, progress =>
+                PipelineResult result;
+                try
                 {
-                    _mainThreadActions.Enqueue(() => item.PreloadStatus = progress);
-                });
+                    result = _pipeline.DownloadAndConvert(normalized, _tvResolution.Value, progress =>
+                    {
+                        _mainThreadActions.Enqueue(() => item.PreloadStatus = progress);
+                    });
+                }
+                catch (Exception ex)
+                {
+                    // A thrown step becomes a failed result, so the completion handler still
+                    // clears _preloadWorkerRunning.
+                    result = PipelineResult.Fail("오류: " + ex.Message);
+                }
 
                 _mainThreadActions.Enqueue(() => HandlePreloadCompleted(item, result));
             });

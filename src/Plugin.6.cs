@@ -549,9 +549,10 @@ namespace LethalTubeTV
             int visibleTotalCount = (hasCurrentForQueueView ? 1 : 0) + playedForQueueView.Count + _queue.Count;
             GUI.Label(new Rect(panelRect.x + 18f, panelRect.y + 16f, panelRect.width - 150f, 26f), L("재생 목록", "PLAYLIST") + string.Format("  ·  {0}", visibleTotalCount), _titleStyle);
 
-            // Shuffle is enabled only with at least two queued items and when neither the
-            // wait-for-ready id nor the skip id is set (a negative value means unset).
-            GUI.enabled = _queue.Count > 1 && _waitingForNextReadyId < 0 && _skipWhenReadyId < 0;
+            // Shuffle is enabled only with at least two queued or restorable played items and
+            // when neither the wait-for-ready id nor the skip id is set (a negative value means
+            // unset).
+            GUI.enabled = _queue.Count + playedForQueueView.Count > 1 && _waitingForNextReadyId < 0 && _skipWhenReadyId < 0;
             if (GUI.Button(new Rect(panelRect.xMax - 118f, panelRect.y + 12f, 100f, 32f), L("셔플", "SHUFFLE"), _buttonStyle))
             {
                 RequestShuffleQueue();

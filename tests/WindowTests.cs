@@ -83,8 +83,11 @@ public class WindowTests : Session
         StartWithDevicesOn();
         Add("https://youtu.be/aaa");
         Add("https://youtu.be/long");
+        Add("https://youtu.be/ccc");
         Click("재생 목록");
         Media.Until(() => Screen().Contains("✓  Test one\n    [재생 완료]") && TvPlays(".mp4"));
+        // One queued item and one played item are enough to shuffle.
+        Assert.Contains("button: 셔플", Screen());
 
         Click("재생");
         Media.Until(() => TvPlays(".mp4"));
