@@ -238,6 +238,7 @@ namespace LethalTubeTV
                     _syncedAudioClipLoading = false;
                     if (data == null || data.Samples == null || data.Samples.Length == 0)
                     {
+                        _syncedAudioClipSourcePath = string.Empty;
                         Logger.LogWarning("Failed to load synchronized-device WAV: " + (error ?? "unknown error"));
                         return;
                     }

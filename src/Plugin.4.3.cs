@@ -81,6 +81,7 @@ namespace LethalTubeTV
                     _syncedAudioClipLoading = false;
                     if (wav == null || wav.Samples == null || wav.Samples.Length == 0)
                     {
+                        _syncedAudioClipSourcePath = string.Empty;
                         Logger.LogWarning("Failed to load synchronized-device WAV: " + (error ?? "unknown error"));
                         return;
                     }

@@ -720,9 +720,11 @@ namespace LethalTubeTV
                     }
 
                     _syncedAudioClipLoading = false;
-                    // On failure, the loading flag is cleared and a warning is logged.
+                    // On failure, the loading flag and the source path are cleared, so the old clip
+                    // no longer passes for this file, and a warning is logged.
                     if (wav == null || wav.Samples == null || wav.Samples.Length == 0)
                     {
+                        _syncedAudioClipSourcePath = string.Empty;
                         Logger.LogWarning("Failed to load synchronized-device WAV: " + (error ?? "unknown error"));
                         return;
                     }
