@@ -451,7 +451,7 @@ namespace LethalTubeTV
 
             // Shuffle is disabled while playback is waiting on a specific item, because shuffling
             // clears those pending ids.
-            GUI.enabled = _queue.Count > 1 && _waitingForNextReadyId < 0 && _skipWhenReadyId < 0;
+            GUI.enabled = _queue.Count + visibleHistory.Count > 1 && _waitingForNextReadyId < 0 && _skipWhenReadyId < 0;
             if (GUI.Button(new Rect(panelRect.xMax - 118f, panelRect.y + 12f, 100f, 32f), "🔀  셔플", _buttonStyle))
             {
                 RequestShuffleQueue();
