@@ -41,20 +41,20 @@ public sealed partial class Plugin : MonoBehaviour
                 }
                 item.Prepared = false;
                 item.LoadedPath = string.Empty;
-                // flag holds whether the game's own audio was on. An owner that is neither a
+                // vanillaWasOn holds whether the game's own audio was on. An owner that is neither a
                 // boombox nor a vehicle keeps false, so its vanilla audio is never resumed.
-                bool flag = false;
+                bool vanillaWasOn = false;
                 if (item.Owner is BoomboxItem boomboxItem)
                 {
-                    flag = boomboxItem.isPlayingMusic;
+                    vanillaWasOn = boomboxItem.isPlayingMusic;
                 }
                 else if (item.Owner is VehicleController vehicle)
                 {
-                    flag = IsCruiserRadioOn(vehicle);
+                    vanillaWasOn = IsCruiserRadioOn(vehicle);
                 }
                 // With resumeVanilla true and a boombox whose isPlayingMusic is false, this passes
                 // false: the vanilla audio is restored but not resumed.
-                RestoreDeviceVanillaAudio(item, resumeVanilla && flag);
+                RestoreDeviceVanillaAudio(item, resumeVanilla && vanillaWasOn);
             }
             catch
             {
@@ -101,9 +101,9 @@ public sealed partial class Plugin : MonoBehaviour
             Vector3 position = localPlayerController.transform.position;
             // The radius has a floor of 0.5, so a configured 0 still allows opening within half a
             // unit.
-            float num = Mathf.Max(0.5f, _interactionDistance.Value);
-            float num2 = float.MaxValue;
-            string text = null;
+            float maxDistance = Mathf.Max(0.5f, _interactionDistance.Value);
+            float closestDistance = float.MaxValue;
+            string closestLabel = null;
             // The TV is cached in _tv and searched for again only when the field is null or the
             // object has been destroyed, because Unity's == treats destroyed objects as null.
             if (_tv == null)
@@ -112,50 +112,48 @@ public sealed partial class Plugin : MonoBehaviour
             }
             if (_tv != null)
             {
-                float num3 = Vector3.Distance(position, _tv.transform.position);
-                if (num3 <= num && num3 < num2)
+                float distance = Vector3.Distance(position, _tv.transform.position);
+                if (distance <= maxDistance && distance < closestDistance)
                 {
-                    num2 = num3;
-                    text = "TV";
+                    closestDistance = distance;
+                    closestLabel = "TV";
                 }
             }
             // FindObjectsOfType scans the scene on every open attempt, and it returns only active
             // objects.
-            BoomboxItem[] array = UnityEngine.Object.FindObjectsOfType<BoomboxItem>();
-            foreach (BoomboxItem boomboxItem in array)
+            foreach (BoomboxItem boomboxItem in UnityEngine.Object.FindObjectsOfType<BoomboxItem>())
             {
-                if (!(boomboxItem == null))
+                if (boomboxItem != null)
                 {
-                    float num4 = Vector3.Distance(position, boomboxItem.transform.position);
-                    if (num4 <= num && num4 < num2)
+                    float distance = Vector3.Distance(position, boomboxItem.transform.position);
+                    if (distance <= maxDistance && distance < closestDistance)
                     {
-                        num2 = num4;
-                        text = "붐박스";
+                        closestDistance = distance;
+                        closestLabel = "붐박스";
                     }
                 }
             }
-            VehicleController[] array2 = UnityEngine.Object.FindObjectsOfType<VehicleController>();
-            foreach (VehicleController vehicleController in array2)
+            foreach (VehicleController vehicleController in UnityEngine.Object.FindObjectsOfType<VehicleController>())
             {
-                if (!(vehicleController == null))
+                if (vehicleController != null)
                 {
                     // Vehicle distance is measured from the radio's audio source when there is
                     // one, otherwise from the vehicle's root transform.
-                    Transform transform = ((vehicleController.radioAudio != null) ? vehicleController.radioAudio.transform : vehicleController.transform);
-                    float num5 = Vector3.Distance(position, transform.position);
-                    if (num5 <= num && num5 < num2)
+                    Transform radioTransform = vehicleController.radioAudio != null ? vehicleController.radioAudio.transform : vehicleController.transform;
+                    float distance = Vector3.Distance(position, radioTransform.position);
+                    if (distance <= maxDistance && distance < closestDistance)
                     {
-                        num2 = num5;
-                        text = "크루저 라디오";
+                        closestDistance = distance;
+                        closestLabel = "크루저 라디오";
                     }
                 }
             }
-            // text stays null when no candidate was within range.
-            if (text == null)
+            // closestLabel stays null when no candidate was within range.
+            if (closestLabel == null)
             {
                 return false;
             }
-            deviceLabel = text;
+            deviceLabel = closestLabel;
             return true;
         }
         catch (Exception ex)
@@ -224,9 +222,9 @@ public sealed partial class Plugin : MonoBehaviour
     /// </summary>
     private Rect GetCenteredWindowRect()
     {
-        float num = Mathf.Min(720f, Screen.width - 20);
-        float num2 = Mathf.Min(476f, Screen.height - 20);
-        return new Rect(Mathf.Max(10f, ((float)Screen.width - num) * 0.5f), Mathf.Max(10f, ((float)Screen.height - num2) * 0.5f), num, num2);
+        float width = Mathf.Min(720f, Screen.width - 20);
+        float height = Mathf.Min(476f, Screen.height - 20);
+        return new Rect(Mathf.Max(10f, (Screen.width - width) * 0.5f), Mathf.Max(10f, (Screen.height - height) * 0.5f), width, height);
     }
 
     /// <summary>
@@ -349,47 +347,45 @@ public sealed partial class Plugin : MonoBehaviour
         }
         try
         {
-            Type type = AppDomain.CurrentDomain.GetAssemblies().Select((Assembly a) => a.GetType("IngamePlayerSettings", throwOnError: false))
-                .FirstOrDefault((Type t) => t != null);
-            if (type == null)
+            Type settingsType = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("IngamePlayerSettings", throwOnError: false))
+                .FirstOrDefault(t => t != null);
+            if (settingsType == null)
             {
                 Logger.LogWarning("IngamePlayerSettings not found; movement fallback fields will be used.");
                 return;
             }
-            object obj = type.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) ?? type.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
-            object obj2 = obj;
-            if (obj2 == null)
+            object settings = settingsType.GetProperty("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null) ?? settingsType.GetField("Instance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(null);
+            if (settings == null)
             {
                 return;
             }
-            object obj3 = type.GetProperty("playerInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj2) ?? type.GetField("playerInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj2);
-            object obj4 = obj3;
-            if (obj4 == null)
+            object playerInput = settingsType.GetProperty("playerInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(settings) ?? settingsType.GetField("playerInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(settings);
+            if (playerInput == null)
             {
                 return;
             }
-            Type type2 = obj4.GetType();
-            PropertyInfo property = type2.GetProperty("inputIsActive", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            Type playerInputType = playerInput.GetType();
+            PropertyInfo property = playerInputType.GetProperty("inputIsActive", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             // Input counts as active unless an inputIsActive bool property reads false. If it
             // reads false, nothing is deactivated here and RestoreLookInput will not activate
             // anything either.
-            _gameInputWasActive = property == null || property.PropertyType != typeof(bool) || (bool)property.GetValue(obj4);
-            _deactivateGameInputMethod = type2.GetMethod("DeactivateInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            _activateGameInputMethod = type2.GetMethod("ActivateInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-            _gameInputTarget = obj4;
+            _gameInputWasActive = property == null || property.PropertyType != typeof(bool) || (bool)property.GetValue(playerInput);
+            _deactivateGameInputMethod = playerInputType.GetMethod("DeactivateInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            _activateGameInputMethod = playerInputType.GetMethod("ActivateInput", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+            _gameInputTarget = playerInput;
             // If either method is missing, the pair and the target switch to the actions object's
             // Disable and Enable. If actions is null, the method returns without deactivating.
             if (_deactivateGameInputMethod == null || _activateGameInputMethod == null)
             {
-                object obj5 = type2.GetProperty("actions", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(obj4);
-                if (obj5 == null)
+                object actions = playerInputType.GetProperty("actions", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(playerInput);
+                if (actions == null)
                 {
                     return;
                 }
-                Type type3 = obj5.GetType();
-                _deactivateGameInputMethod = type3.GetMethod("Disable", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                _activateGameInputMethod = type3.GetMethod("Enable", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                _gameInputTarget = obj5;
+                Type actionsType = actions.GetType();
+                _deactivateGameInputMethod = actionsType.GetMethod("Disable", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                _activateGameInputMethod = actionsType.GetMethod("Enable", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                _gameInputTarget = actions;
             }
             // The flag is set only after a real Invoke, so the restore re-enables only input that
             // this code turned off.
@@ -458,11 +454,11 @@ public sealed partial class Plugin : MonoBehaviour
     /// </summary>
     private Texture2D MakeTexture(Color color)
     {
-        Texture2D texture2D = new Texture2D(1, 1, TextureFormat.RGBA32, mipChain: false);
-        texture2D.SetPixel(0, 0, color);
-        texture2D.Apply();
-        texture2D.hideFlags = HideFlags.HideAndDontSave;
-        return texture2D;
+        Texture2D texture = new Texture2D(1, 1, TextureFormat.RGBA32, mipChain: false);
+        texture.SetPixel(0, 0, color);
+        texture.Apply();
+        texture.hideFlags = HideFlags.HideAndDontSave;
+        return texture;
     }
 
     /// <summary>
@@ -472,48 +468,48 @@ public sealed partial class Plugin : MonoBehaviour
     private Texture2D MakeRoundedTexture(Color fill, int radius, Color borderColor, int outline = 1)
     {
         const int size = 64;
-        Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false)
+        Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false)
         {
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear
         };
-        Color[] array = new Color[size * size];
-        float num = Mathf.Max(1f, radius);
-        float num2 = Mathf.Max(0f, outline);
+        Color[] pixels = new Color[size * size];
+        float cornerRadius = Mathf.Max(1f, radius);
+        float outlineWidth = Mathf.Max(0f, outline);
         for (int y = 0; y < size; y++)
         {
-            for (int i = 0; i < size; i++)
+            for (int x = 0; x < size; x++)
             {
-                float num3 = i + 0.5f;
-                float num4 = y + 0.5f;
-                // num5 and num6 are the offset of the pixel outside the rectangle inset by the
+                float px = x + 0.5f;
+                float py = y + 0.5f;
+                // dx and dy are the offset of the pixel outside the rectangle inset by the
                 // radius. Inside the straight middle band that offset is 0.
-                float num5 = num3 - Mathf.Clamp(num3, num, size - num);
-                float num6 = num4 - Mathf.Clamp(num4, num, size - num);
+                float dx = px - Mathf.Clamp(px, cornerRadius, size - cornerRadius);
+                float dy = py - Mathf.Clamp(py, cornerRadius, size - cornerRadius);
                 // Alpha coverage: 1 within the radius and 0 beyond radius+0.5, with a one-pixel
                 // fade for smoothing. Corner pixel (0,0) with radius 12 has offset (-11.5, -11.5),
                 // distance about 16.3, so coverage is 0 and it is transparent.
-                float num7 = Mathf.Clamp01(num + 0.5f - Mathf.Sqrt(num5 * num5 + num6 * num6));
+                float coverage = Mathf.Clamp01(cornerRadius + 0.5f - Mathf.Sqrt(dx * dx + dy * dy));
                 // The inner fill shape is inset by the outline width, with radius minus outline as
                 // its radius and a floor of 0.5.
-                float num8 = Mathf.Max(0.5f, num - num2);
-                float num9 = num3 - Mathf.Clamp(num3, num2 + num8, 64f - num2 - num8);
-                float num10 = num4 - Mathf.Clamp(num4, num2 + num8, 64f - num2 - num8);
-                // num11 blends from border to fill. With outline 0 it is 1, so the result is pure
+                float innerRadius = Mathf.Max(0.5f, cornerRadius - outlineWidth);
+                float innerDx = px - Mathf.Clamp(px, outlineWidth + innerRadius, size - outlineWidth - innerRadius);
+                float innerDy = py - Mathf.Clamp(py, outlineWidth + innerRadius, size - outlineWidth - innerRadius);
+                // fillBlend blends from border to fill. With outline 0 it is 1, so the result is pure
                 // fill. For radius 12 and outline 1, edge pixel (32,0) has inner distance 11.5
-                // against radius 11, so num11 is 0 and the pixel is border colour.
-                float num11 = ((num2 > 0f) ? Mathf.Clamp01(num8 + 0.5f - Mathf.Sqrt(num9 * num9 + num10 * num10)) : 1f);
-                Color color = Color.Lerp(borderColor, fill, num11);
-                color.a *= num7;
-                array[y * size + i] = color;
+                // against radius 11, so fillBlend is 0 and the pixel is border colour.
+                float fillBlend = ((outlineWidth > 0f) ? Mathf.Clamp01(innerRadius + 0.5f - Mathf.Sqrt(innerDx * innerDx + innerDy * innerDy)) : 1f);
+                Color color = Color.Lerp(borderColor, fill, fillBlend);
+                color.a *= coverage;
+                pixels[y * size + x] = color;
             }
         }
-        texture2D.SetPixels(array);
+        texture.SetPixels(pixels);
         // makeNoLongerReadable frees the CPU copy, so these pixels cannot be read or set again
         // afterwards.
-        texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
-        texture2D.hideFlags = HideFlags.HideAndDontSave;
-        return texture2D;
+        texture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+        texture.hideFlags = HideFlags.HideAndDontSave;
+        return texture;
     }
 
     /// <summary>
@@ -524,30 +520,30 @@ public sealed partial class Plugin : MonoBehaviour
     private Texture2D MakeVolumeThumbTexture()
     {
         const int size = 32;
-        Texture2D texture2D = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false)
+        Texture2D texture = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false)
         {
             wrapMode = TextureWrapMode.Clamp,
             filterMode = FilterMode.Bilinear
         };
-        Color[] array = new Color[size * size];
+        Color[] pixels = new Color[size * size];
         for (int y = 0; y < size; y++)
         {
             for (int x = 0; x < size; x++)
             {
-                float num = x + 0.5f - (float)size / 2f;
-                float num2 = y + 0.5f - (float)size / 2f;
-                float num3 = Mathf.Sqrt(num * num + num2 * num2);
-                float num4 = Mathf.Clamp01((float)size / 2f - 1f - num3);
-                float t = Mathf.Clamp01((float)size / 2f - 4f - num3);
+                float dx = x + 0.5f - size / 2f;
+                float dy = y + 0.5f - size / 2f;
+                float distance = Mathf.Sqrt(dx * dx + dy * dy);
+                float coverage = Mathf.Clamp01(size / 2f - 1f - distance);
+                float t = Mathf.Clamp01(size / 2f - 4f - distance);
                 Color color = Color.Lerp(TealMain, IvoryField, t);
-                color.a *= num4;
-                array[y * size + x] = color;
+                color.a *= coverage;
+                pixels[y * size + x] = color;
             }
         }
-        texture2D.SetPixels(array);
-        texture2D.Apply(updateMipmaps: false, makeNoLongerReadable: true);
-        texture2D.hideFlags = HideFlags.HideAndDontSave;
-        return texture2D;
+        texture.SetPixels(pixels);
+        texture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
+        texture.hideFlags = HideFlags.HideAndDontSave;
+        return texture;
     }
 
     /// <summary>
@@ -556,19 +552,19 @@ public sealed partial class Plugin : MonoBehaviour
     /// </summary>
     private float DrawVolumeSlider(Rect rect, float value)
     {
-        float num = Mathf.Clamp01(value);
+        float clampedValue = Mathf.Clamp01(value);
         // The track is inset 10 px on each side and 4 px from the top, and is 8 px tall. Its width
         // is at least 1 so a narrow rect still draws.
-        Rect rect2 = new Rect(rect.x + 10f, rect.y + 4f, Mathf.Max(1f, rect.width - 20f), 8f);
-        GUI.Box(rect2, GUIContent.none, _volumeTrackStyle);
-        if (num > 0f)
+        Rect track = new Rect(rect.x + 10f, rect.y + 4f, Mathf.Max(1f, rect.width - 20f), 8f);
+        GUI.Box(track, GUIContent.none, _volumeTrackStyle);
+        if (clampedValue > 0f)
         {
             // Any non-zero value shows at least 8 px of fill so its rounded ends stay visible,
             // capped at the track width. On a 200 px track, 0.02 would give 4 px but draws 8.
-            float num2 = Mathf.Min(rect2.width, Mathf.Max(8f, rect2.width * num));
-            GUI.Box(new Rect(rect2.x, rect2.y, num2, rect2.height), GUIContent.none, _volumeFillStyle);
+            float fillWidth = Mathf.Min(track.width, Mathf.Max(8f, track.width * clampedValue));
+            GUI.Box(new Rect(track.x, track.y, fillWidth, track.height), GUIContent.none, _volumeFillStyle);
         }
-        return GUI.HorizontalSlider(rect, num, 0f, 1f, _sliderTrackStyle, _sliderThumbStyle);
+        return GUI.HorizontalSlider(rect, clampedValue, 0f, 1f, _sliderTrackStyle, _sliderThumbStyle);
     }
 
     /// <summary>
