@@ -147,7 +147,7 @@ namespace LethalTubeTV
                 // Shared yt-dlp switches: a single video only, a real download, UTF-8 output, deno
                 // as the JavaScript runtime, and the resolved ffmpeg for merging. Each path goes
                 // through Q, so spaces in folder names survive.
-                string baseArgs = "--no-playlist --no-simulate --no-color --encoding utf-8 --js-runtimes " + Q("deno:" + deno) + " --ffmpeg-location " + Q(ffmpeg) + " ";
+                string baseArgs = "--no-playlist --no-simulate --no-color --encoding utf-8 --js-runtimes " + Quote("deno:" + deno) + " --ffmpeg-location " + Quote(ffmpeg) + " ";
                 string title = string.Empty;
                 string wavSource = null;
                 // outputReady marks the fast path; it later picks the 3-step or 4-step progress
@@ -163,9 +163,9 @@ namespace LethalTubeTV
                 string fastSelector = string.Format("bv[ext=mp4][vcodec^=avc1][height<={0}]+ba[ext=m4a]/", fastTargetHeight) + string.Format("b[ext=mp4][vcodec^=avc1][height<={0}]", fastTargetHeight);
                 // The title is written to title.txt before the download starts, because stdout is
                 // never parsed.
-                string fastArgs = baseArgs + "--print-to-file " + Q("before_dl:%(title)s") + " " + Q(titlePath) + " " +
-                                  "-f " + Q(fastSelector) + " " +
-                                  "--merge-output-format mp4 -o " + Q(preparedTemplate) + " " + Q(url);
+                string fastArgs = baseArgs + "--print-to-file " + Quote("before_dl:%(title)s") + " " + Quote(titlePath) + " " +
+                                  "-f " + Quote(fastSelector) + " " +
+                                  "--merge-output-format mp4 -o " + Quote(preparedTemplate) + " " + Quote(url);
                 _log.LogInfo("yt-dlp fast-path args [" + safeKey + "]: " + RedactUrl(fastArgs));
                 // This run has a five-minute timeout. A timeout comes back as exit code -1 and
                 // sends the job down the fallback path.
@@ -200,8 +200,8 @@ namespace LethalTubeTV
                     // Takes any video-only stream, falling back to any combined stream, under the
                     // same height cap and in whatever codec the site offers.
                     string videoSelector = string.Format("bv*[height<={0}]/b[height<={1}]", fastTargetHeight, fastTargetHeight);
-                    string videoArgs = baseArgs + "--print-to-file " + Q("before_dl:%(title)s") + " " + Q(titlePath) + " " +
-                                       "-f " + Q(videoSelector) + " " + "-o " + Q(videoTemplate) + " " + Q(url);
+                    string videoArgs = baseArgs + "--print-to-file " + Quote("before_dl:%(title)s") + " " + Quote(titlePath) + " " +
+                                       "-f " + Quote(videoSelector) + " " + "-o " + Quote(videoTemplate) + " " + Quote(url);
                     _log.LogInfo("yt-dlp video args [" + safeKey + "]: " + RedactUrl(videoArgs));
                     ProcessResult video = RunProcess(ytdlp, videoArgs, workDir, 240000);
                     // The full stderr goes to the log, while the returned message carries only its
@@ -214,7 +214,7 @@ namespace LethalTubeTV
 
                     if (progress != null) progress("2/4 YouTube 오디오 스트림 받는 중...");
                     // The fallback only needs audio, not another full video file.
-                    string audioArgs = baseArgs + "-f " + Q("ba/b") + " -o " + Q(audioTemplate) + " " + Q(url);
+                    string audioArgs = baseArgs + "-f " + Quote("ba/b") + " -o " + Quote(audioTemplate) + " " + Quote(url);
                     _log.LogInfo("yt-dlp audio args [" + safeKey + "]: " + RedactUrl(audioArgs));
                     // Each of the two fallback downloads gets four minutes.
                     ProcessResult audio = RunProcess(ytdlp, audioArgs, workDir, 240000);
@@ -224,8 +224,8 @@ namespace LethalTubeTV
 
                     if (progress != null) progress("3/4 TV용 MP4 만드는 중...");
                     // Re-encode to H.264 plus AAC-LC only on this fallback path.
-                    string ffmpegArgs = "-y -hide_banner -loglevel warning -i " + Q(videoPath) + " -i " + Q(audioPath)
-                        + " -map 0:v:0 -map 1:a:0 -c:v libx264 -preset ultrafast -crf 23 -pix_fmt yuv420p -c:a aac -b:a 96k -threads 2 -ac 2 -shortest -movflags +faststart " + Q(outputPath);
+                    string ffmpegArgs = "-y -hide_banner -loglevel warning -i " + Quote(videoPath) + " -i " + Quote(audioPath)
+                        + " -map 0:v:0 -map 1:a:0 -c:v libx264 -preset ultrafast -crf 23 -pix_fmt yuv420p -c:a aac -b:a 96k -threads 2 -ac 2 -shortest -movflags +faststart " + Quote(outputPath);
                     _log.LogInfo("ffmpeg fallback args [" + safeKey + "]: " + ffmpegArgs);
                     // The first video stream and first audio stream are mapped explicitly.
                     // -shortest ends the MP4 with the shorter of the two inputs. The re-encode has
@@ -246,7 +246,7 @@ namespace LethalTubeTV
                 if (progress != null) progress(outputReady ? "2/3 붐박스/크루저용 오디오 만드는 중..." : "4/4 붐박스/크루저용 오디오 만드는 중...");
                 // Audio is decoded to 16-bit PCM at 44100 Hz, mono, with the video dropped. The
                 // file shares the MP4's base name, which DeleteCachedFile relies on.
-                string wavArgs = "-y -hide_banner -loglevel warning -i " + Q(wavSource) + " -vn -c:a pcm_s16le -ar 44100 -ac 1 " + Q(wavPath);
+                string wavArgs = "-y -hide_banner -loglevel warning -i " + Quote(wavSource) + " -vn -c:a pcm_s16le -ar 44100 -ac 1 " + Quote(wavPath);
                 _log.LogInfo("ffmpeg WAV args [" + safeKey + "]: " + wavArgs);
                 ProcessResult wav = RunProcess(ffmpeg, wavArgs, workDir, 180000);
                 if (wav.ExitCode != 0 || !File.Exists(wavPath))
@@ -303,7 +303,7 @@ namespace LethalTubeTV
             string titlePath = Path.Combine(_cacheRoot, "queue_title_" + Guid.NewGuid().ToString("N") + ".txt");
             try
             {
-                string args = "--skip-download --no-playlist --no-color --encoding utf-8 --js-runtimes " + Q("deno:" + deno) + " --print-to-file " + Q("%(title)s") + " " + Q(titlePath) + " " + Q(url);
+                string args = "--skip-download --no-playlist --no-color --encoding utf-8 --js-runtimes " + Quote("deno:" + deno) + " --print-to-file " + Quote("%(title)s") + " " + Quote(titlePath) + " " + Quote(url);
                 ProcessResult result = RunProcess(ytdlp, args, _cacheRoot, 60000);
                 if (result.ExitCode != 0) return TitleResult.Fail(ShortError(result.StdErr));
                 string title = ReadUtf8TextFile(titlePath);
@@ -475,7 +475,7 @@ namespace LethalTubeTV
             }
         }
 
-        private static string Q(string value)
+        private static string Quote(string value)
         {
             // Wraps a value in double quotes and backslash-escapes inner quotes, so a"b is passed
             // as "a\"b".
