@@ -616,28 +616,25 @@ public sealed partial class Plugin : MonoBehaviour
         _summaryCardStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _playingPanelTexture, 16);
         _progressTrackStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _mutedTexture, 8);
         _progressFillStyle = CreateRoundedBackgroundStyle(GUI.skin.box, _progressFillTexture, 8);
-        GUIStyle gUIStyle = new GUIStyle(GUI.skin.label)
+        _titleStyle = new GUIStyle(GUI.skin.label)
         {
             fontSize = 22,
             fontStyle = FontStyle.Bold,
             alignment = TextAnchor.MiddleLeft
         };
-        gUIStyle.normal.textColor = BrownTitle;
-        _titleStyle = gUIStyle;
-        GUIStyle gUIStyle2 = new GUIStyle(GUI.skin.label)
+        _titleStyle.normal.textColor = BrownTitle;
+        _subtitleStyle = new GUIStyle(GUI.skin.label)
         {
             fontSize = 12,
             alignment = TextAnchor.MiddleLeft
         };
-        gUIStyle2.normal.textColor = BrownSubtle;
-        _subtitleStyle = gUIStyle2;
-        GUIStyle gUIStyle3 = new GUIStyle(GUI.skin.label)
+        _subtitleStyle.normal.textColor = BrownSubtle;
+        _labelStyle = new GUIStyle(GUI.skin.label)
         {
             fontSize = 13
         };
-        gUIStyle3.normal.textColor = BrownText;
-        _labelStyle = gUIStyle3;
-        GUIStyle gUIStyle4 = new GUIStyle(GUI.skin.label)
+        _labelStyle.normal.textColor = BrownText;
+        _statusStyle = new GUIStyle(GUI.skin.label)
         {
             fontSize = 13,
             wordWrap = true,
@@ -645,52 +642,48 @@ public sealed partial class Plugin : MonoBehaviour
             padding = new RectOffset(12, 12, 7, 7),
             border = new RectOffset(14, 14, 14, 14)
         };
-        gUIStyle4.normal.background = _statusTexture;
-        gUIStyle4.normal.textColor = BrownText;
-        _statusStyle = gUIStyle4;
-        GUIStyle gUIStyle5 = new GUIStyle(GUI.skin.textField)
+        _statusStyle.normal.background = _statusTexture;
+        _statusStyle.normal.textColor = BrownText;
+        _inputStyle = new GUIStyle(GUI.skin.textField)
         {
             fontSize = 14,
             padding = new RectOffset(12, 12, 7, 7),
             border = new RectOffset(15, 15, 15, 15)
         };
-        gUIStyle5.normal.background = _fieldTexture;
-        gUIStyle5.normal.textColor = BrownText;
-        gUIStyle5.focused.background = _fieldFocusTexture;
-        gUIStyle5.focused.textColor = BrownText;
-        gUIStyle5.hover.background = _fieldTexture;
-        gUIStyle5.hover.textColor = BrownText;
-        gUIStyle5.active.background = _fieldFocusTexture;
-        gUIStyle5.active.textColor = BrownText;
-        _inputStyle = gUIStyle5;
-        GUIStyle gUIStyle6 = new GUIStyle(GUI.skin.button)
+        _inputStyle.normal.background = _fieldTexture;
+        _inputStyle.normal.textColor = BrownText;
+        _inputStyle.focused.background = _fieldFocusTexture;
+        _inputStyle.focused.textColor = BrownText;
+        _inputStyle.hover.background = _fieldTexture;
+        _inputStyle.hover.textColor = BrownText;
+        _inputStyle.active.background = _fieldFocusTexture;
+        _inputStyle.active.textColor = BrownText;
+        _buttonStyle = new GUIStyle(GUI.skin.button)
         {
             fontSize = 14,
             fontStyle = FontStyle.Bold,
             alignment = TextAnchor.MiddleCenter,
             border = new RectOffset(15, 15, 15, 15)
         };
-        gUIStyle6.normal.background = _buttonTexture;
-        gUIStyle6.normal.textColor = Color.white;
-        gUIStyle6.hover.background = _buttonHoverTexture;
-        gUIStyle6.hover.textColor = Color.white;
-        gUIStyle6.active.background = _buttonHoverTexture;
-        gUIStyle6.active.textColor = Color.white;
-        gUIStyle6.focused.background = _buttonTexture;
-        gUIStyle6.focused.textColor = Color.white;
-        _buttonStyle = gUIStyle6;
+        _buttonStyle.normal.background = _buttonTexture;
+        _buttonStyle.normal.textColor = Color.white;
+        _buttonStyle.hover.background = _buttonHoverTexture;
+        _buttonStyle.hover.textColor = Color.white;
+        _buttonStyle.active.background = _buttonHoverTexture;
+        _buttonStyle.active.textColor = Color.white;
+        _buttonStyle.focused.background = _buttonTexture;
+        _buttonStyle.focused.textColor = Color.white;
         // The danger style copies the button style's size, font and border and replaces only
         // backgrounds and text colours.
-        GUIStyle gUIStyle7 = new GUIStyle(_buttonStyle);
-        gUIStyle7.normal.background = _dangerTexture;
-        gUIStyle7.normal.textColor = Color.white;
-        gUIStyle7.hover.background = _dangerHoverTexture;
-        gUIStyle7.hover.textColor = Color.white;
-        gUIStyle7.active.background = _dangerHoverTexture;
-        gUIStyle7.active.textColor = Color.white;
-        gUIStyle7.focused.background = _dangerTexture;
-        gUIStyle7.focused.textColor = Color.white;
-        _dangerButtonStyle = gUIStyle7;
+        _dangerButtonStyle = new GUIStyle(_buttonStyle);
+        _dangerButtonStyle.normal.background = _dangerTexture;
+        _dangerButtonStyle.normal.textColor = Color.white;
+        _dangerButtonStyle.hover.background = _dangerHoverTexture;
+        _dangerButtonStyle.hover.textColor = Color.white;
+        _dangerButtonStyle.active.background = _dangerHoverTexture;
+        _dangerButtonStyle.active.textColor = Color.white;
+        _dangerButtonStyle.focused.background = _dangerTexture;
+        _dangerButtonStyle.focused.textColor = Color.white;
         _smallDangerButtonStyle = new GUIStyle(_dangerButtonStyle)
         {
             fontSize = 11,
@@ -706,25 +699,22 @@ public sealed partial class Plugin : MonoBehaviour
             wordWrap = true,
             padding = new RectOffset(12, 12, 8, 8)
         };
-        GUIStyle gUIStyle8 = new GUIStyle(_queueItemStyle)
+        _playingQueueItemStyle = new GUIStyle(_queueItemStyle)
         {
             fontStyle = FontStyle.Bold
         };
-        gUIStyle8.normal.background = _playingTexture;
-        gUIStyle8.normal.textColor = new Color32(24, 111, 96, byte.MaxValue);
-        _playingQueueItemStyle = gUIStyle8;
-        GUIStyle gUIStyle9 = new GUIStyle(GUIStyle.none)
+        _playingQueueItemStyle.normal.background = _playingTexture;
+        _playingQueueItemStyle.normal.textColor = new Color32(24, 111, 96, byte.MaxValue);
+        _volumeTrackStyle = new GUIStyle(GUIStyle.none)
         {
             border = new RectOffset(8, 8, 3, 3)
         };
-        gUIStyle9.normal.background = _mutedTexture;
-        _volumeTrackStyle = gUIStyle9;
-        GUIStyle gUIStyle10 = new GUIStyle(GUIStyle.none)
+        _volumeTrackStyle.normal.background = _mutedTexture;
+        _volumeFillStyle = new GUIStyle(GUIStyle.none)
         {
             border = new RectOffset(4, 4, 3, 3)
         };
-        gUIStyle10.normal.background = _progressFillTexture;
-        _volumeFillStyle = gUIStyle10;
+        _volumeFillStyle.normal.background = _progressFillTexture;
         // The slider track style has no background, so only the boxes drawn in DrawVolumeSlider
         // are seen. Its fixed height is 16 px.
         _sliderTrackStyle = new GUIStyle(GUIStyle.none)
@@ -736,7 +726,7 @@ public sealed partial class Plugin : MonoBehaviour
         };
         _sliderTrackStyle.normal.background = null;
         // The thumb is fixed at 20×20 and shows the 32 px disc texture scaled down in every state.
-        GUIStyle gUIStyle11 = new GUIStyle(GUIStyle.none)
+        _sliderThumbStyle = new GUIStyle(GUIStyle.none)
         {
             border = new RectOffset(0, 0, 0, 0),
             fixedWidth = 20f,
@@ -744,12 +734,11 @@ public sealed partial class Plugin : MonoBehaviour
             margin = new RectOffset(0, 0, 0, 0),
             padding = new RectOffset(0, 0, 0, 0)
         };
-        gUIStyle11.normal.background = _sliderThumbTexture;
-        gUIStyle11.hover.background = _sliderThumbTexture;
-        gUIStyle11.active.background = _sliderThumbTexture;
-        gUIStyle11.focused.background = _sliderThumbTexture;
-        _sliderThumbStyle = gUIStyle11;
-        GUIStyle gUIStyle12 = new GUIStyle(GUI.skin.label)
+        _sliderThumbStyle.normal.background = _sliderThumbTexture;
+        _sliderThumbStyle.hover.background = _sliderThumbTexture;
+        _sliderThumbStyle.active.background = _sliderThumbTexture;
+        _sliderThumbStyle.focused.background = _sliderThumbTexture;
+        _nowPlayingStyle = new GUIStyle(GUI.skin.label)
         {
             fontSize = 12,
             fontStyle = FontStyle.Bold,
@@ -757,14 +746,12 @@ public sealed partial class Plugin : MonoBehaviour
             wordWrap = true,
             padding = new RectOffset(0, 0, 0, 0)
         };
-        gUIStyle12.normal.background = null;
-        gUIStyle12.normal.textColor = new Color(0.98f, 0.98f, 0.94f, 1f);
-        _nowPlayingStyle = gUIStyle12;
+        _nowPlayingStyle.normal.background = null;
+        _nowPlayingStyle.normal.textColor = new Color(0.98f, 0.98f, 0.94f, 1f);
         // The shadow variant copies the now-playing layout and changes only the text to 80 %
         // opaque black.
-        GUIStyle gUIStyle13 = new GUIStyle(_nowPlayingStyle);
-        gUIStyle13.normal.background = null;
-        gUIStyle13.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
-        _nowPlayingShadowStyle = gUIStyle13;
+        _nowPlayingShadowStyle = new GUIStyle(_nowPlayingStyle);
+        _nowPlayingShadowStyle.normal.background = null;
+        _nowPlayingShadowStyle.normal.textColor = new Color(0f, 0f, 0f, 0.8f);
     }
 }
