@@ -498,7 +498,7 @@ public sealed partial class Plugin : MonoBehaviour
                 // fillBlend blends from border to fill. With outline 0 it is 1, so the result is pure
                 // fill. For radius 12 and outline 1, edge pixel (32,0) has inner distance 11.5
                 // against radius 11, so fillBlend is 0 and the pixel is border colour.
-                float fillBlend = ((outlineWidth > 0f) ? Mathf.Clamp01(innerRadius + 0.5f - Mathf.Sqrt(innerDx * innerDx + innerDy * innerDy)) : 1f);
+                float fillBlend = outlineWidth > 0f ? Mathf.Clamp01(innerRadius + 0.5f - Mathf.Sqrt(innerDx * innerDx + innerDy * innerDy)) : 1f;
                 Color color = Color.Lerp(borderColor, fill, fillBlend);
                 color.a *= coverage;
                 pixels[y * size + x] = color;
