@@ -260,6 +260,9 @@ namespace LethalTubeTV
         private void ReconcileRemoteQueue(List<RemoteQueueState> incoming)
         {
             if (!UseRemoteNetworkAuthority) return;
+            // A local item the host no longer lists, or has replaced, is marked Removed and its
+            // cached file deleted.
+            void DropLocalItem(QueuedVideo dropped) { dropped.Removed = true; if (!string.IsNullOrWhiteSpace(dropped.CachedPath)) _pipeline.DeleteCachedFile(dropped.CachedPath); }
             // Items are matched by Id. ToDictionary throws on duplicate Ids in _queue; when called
             // from the snapshot handler, that exception is caught and logged there.
             var existing = _queue.ToDictionary(q => q.Id, q => q);
@@ -270,14 +273,7 @@ namespace LethalTubeTV
                 // Items the host no longer lists are marked removed and their cached files
                 // deleted. An item consumed for instant play has no CachedPath left, so its file
                 // survives.
-                if (!incomingIds.Contains(old.Id))
-                {
-                    old.Removed = true;
-                    if (!string.IsNullOrWhiteSpace(old.CachedPath))
-                    {
-                        _pipeline.DeleteCachedFile(old.CachedPath);
-                    }
-                }
+                if (!incomingIds.Contains(old.Id)) DropLocalItem(old);
             }
 
             var reordered = new List<QueuedVideo>(incoming.Count);
@@ -290,8 +286,7 @@ namespace LethalTubeTV
                 // state is never reused for another video.
                 if (!existing.TryGetValue(remote.Id, out var item) || !string.Equals(item.Url, remote.Url, StringComparison.Ordinal))
                 {
-                    // The replaced local item is dropped like one the host no longer lists.
-                    if (item != null) { item.Removed = true; if (!string.IsNullOrWhiteSpace(item.CachedPath)) _pipeline.DeleteCachedFile(item.CachedPath); }
+                    if (item != null) DropLocalItem(item);
                     item = new QueuedVideo
                     {
                         Id = remote.Id,

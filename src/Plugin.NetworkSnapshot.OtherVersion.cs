@@ -307,15 +307,14 @@ namespace LethalTubeTV
         private void ReconcileRemoteQueue(List<RemoteQueueState> incoming)
         {
             if (!UseRemoteNetworkAuthority) return;
+            // A local item the host no longer lists, or has replaced, is marked Removed and its
+            // cached file deleted.
+            void DropLocalItem(QueuedVideo dropped) { dropped.Removed = true; if (!string.IsNullOrWhiteSpace(dropped.CachedPath)) _pipeline.DeleteCachedFile(dropped.CachedPath); }
             var byId = _queue.ToDictionary(q => q.Id, q => q);
             var incomingIds = new HashSet<int>(incoming.Select(q => q.Id));
             foreach (QueuedVideo old in _queue.ToArray())
             {
-                if (!incomingIds.Contains(old.Id))
-                {
-                    old.Removed = true;
-                    if (!string.IsNullOrWhiteSpace(old.CachedPath)) _pipeline.DeleteCachedFile(old.CachedPath);
-                }
+                if (!incomingIds.Contains(old.Id)) DropLocalItem(old);
             }
 
             var reconciled = new List<QueuedVideo>(incoming.Count);
@@ -327,8 +326,7 @@ namespace LethalTubeTV
                 // created for it.
                 if (!byId.TryGetValue(state.Id, out QueuedVideo q) || !string.Equals(q.Url, state.Url, StringComparison.Ordinal))
                 {
-                    // The replaced local entry is dropped like one the host no longer lists.
-                    if (q != null) { q.Removed = true; if (!string.IsNullOrWhiteSpace(q.CachedPath)) _pipeline.DeleteCachedFile(q.CachedPath); }
+                    if (q != null) DropLocalItem(q);
                     q = new QueuedVideo { Id = state.Id, Url = state.Url, Title = string.IsNullOrWhiteSpace(state.Title) ? "제목을 불러오는 중..." : state.Title, PreloadStatus = "미리 받기 대기" };
                 }
                 else if (!string.IsNullOrWhiteSpace(state.Title) && state.Title != "제목을 불러오는 중...") q.Title = state.Title;

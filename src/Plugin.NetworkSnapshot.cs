@@ -440,11 +440,14 @@ namespace LethalTubeTV
         private void ReconcileRemoteQueue(List<RemoteQueueState> incoming)
         {
             if (!UseRemoteNetworkAuthority) return;
+            // A local item the host no longer lists, or has replaced, is marked Removed and its
+            // cached file deleted.
+            void DropLocalItem(QueuedVideo dropped) { dropped.Removed = true; if (!string.IsNullOrWhiteSpace(dropped.CachedPath)) _pipeline.DeleteCachedFile(dropped.CachedPath); }
             var existing = _queue.ToDictionary(q => q.Id, q => q);
             var present = new HashSet<int>(incoming.Select(q => q.Id));
             foreach (var q in _queue.ToArray())
             {
-                if (!present.Contains(q.Id)) { q.Removed = true; if (!string.IsNullOrWhiteSpace(q.CachedPath)) _pipeline.DeleteCachedFile(q.CachedPath); }
+                if (!present.Contains(q.Id)) DropLocalItem(q);
             }
             var next = new List<QueuedVideo>(incoming.Count);
             foreach (var remote in incoming)
@@ -457,8 +460,7 @@ namespace LethalTubeTV
                 // state; otherwise a fresh item waiting for preload is created.
                 if (!existing.TryGetValue(remote.Id, out q) || !string.Equals(q.Url, remote.Url, StringComparison.Ordinal))
                 {
-                    // The replaced local item is dropped like one the host no longer lists.
-                    if (q != null) { q.Removed = true; if (!string.IsNullOrWhiteSpace(q.CachedPath)) _pipeline.DeleteCachedFile(q.CachedPath); }
+                    if (q != null) DropLocalItem(q);
                     q = new QueuedVideo { Id = remote.Id, Url = remote.Url, Title = string.IsNullOrWhiteSpace(remote.Title) ? "제목을 불러오는 중..." : remote.Title, PreloadStatus = "미리 받기 대기" };
                 }
                 else if (!string.IsNullOrWhiteSpace(remote.Title) && remote.Title != "제목을 불러오는 중...") q.Title = remote.Title;
